@@ -1,0 +1,1262 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Configuration.Install;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Timers;
+using PacketDotNet;
+using SharpPcap;
+
+namespace Syretec
+{
+    public class SYRETECNetwork : ServiceBase
+    {
+        private System.ComponentModel.IContainer components = null;
+        static Thread workThread = null;
+        static ICaptureDevice device = null;
+
+        static System.Timers.Timer lastpacketTimer = null;
+
+        [DllImport("kernel32.dll")]
+        private static extern int GetPrivateProfileString(
+            string section,
+            string key,
+            string def,
+            StringBuilder retVal,
+            int size,
+            string filePath);
+        private static string localPath;
+
+        static object QueueLock = new object();
+        static object Lock = new object();
+        static List<Capturedata> PacketQueue = null;
+        static bool BackgroundThreadStop = false;
+        
+        public SYRETECNetwork()
+        {
+            InitializeComponent();
+        }
+    
+        static string LookupProcess(int pid)
+        {
+            string procName;
+            try
+            {
+                procName = Process.GetProcessById(pid).ProcessName;
+            }
+            catch (Exception)
+            {
+                procName = "-";
+            }
+            return procName;
+        }
+
+        struct Capturedata
+        {
+            public string srcip;
+            public string dstip;
+            public int dstport;
+            public int srcport;
+            public string protocol;
+        }
+        private static string lastProcess = null;
+        private static string lastProtocol = null;
+        private static string lastdstIP = null;
+        private static string lastsrcIP = null;
+        private static int lastPort = 0;
+        private static int lastsrcPort = 0;
+        private static int sameipcount = 1;
+
+        /// <summary>
+        /// Timer callback that flushes the pending summary every 60 seconds so a run of identical
+        /// destinations is still reported when no different destination follows it.
+        /// </summary>
+        private static void lastpacketSend(object sender, System.EventArgs e)
+        {
+            // An empty lastdstIP means there is no pending summary, so nothing is sent.
+            if (!String.IsNullOrEmpty(lastdstIP))
+            {
+                if(Class.b_SYSLOG)
+                {
+                    SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                }
+                if (Class.b_FILE)
+                {
+                    FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                }
+                if (Environment.UserInteractive)
+                {
+                    ConsoleSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                }
+                // Resetting under Lock and setting sameipcount back to 1 matches the state the
+                // worker thread sets when it starts a new run.
+                lock (Lock)
+                {
+                    lastProcess = null;
+                    lastProtocol = null;
+                    lastdstIP = null;
+                    lastsrcIP = null;
+                    lastPort = 0;
+                    lastsrcPort = 0;
+                    sameipcount = 1;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Capture callback: it only copies addresses, ports and protocol into the queue, leaving
+        /// whitelist checks and process lookup, which start netstat, to the worker thread.
+        /// </summary>
+        static void device_OnPacketArrival(object sender, CaptureEventArgs e)
+        {
+            var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+            try
+            {
+                // Only Ethernet frames are handled; other link-layer frames are dropped without
+                // being queued.
+                if (packet is EthernetPacket)
+                {
+                    var ipPacket = (PacketDotNet.IpPacket)packet.Extract(typeof(PacketDotNet.IpPacket));
+                    if (ipPacket != null)
+                    {
+                        Capturedata capturedata = new Capturedata();
+                        if (PacketDotNet.IPProtocolType.TCP == ipPacket.Protocol)
+                        {
+                            PacketDotNet.TcpPacket tcp = (PacketDotNet.TcpPacket)packet.Extract(typeof(PacketDotNet.TcpPacket));
+                            // The protocol field carries a code, "214" for TCP and "215" for UDP,
+                            // that Whitelist switches on and that every output writes inside the
+                            // leading angle brackets.
+                            capturedata.protocol = "214";
+                            capturedata.srcport = tcp.SourcePort;
+                            capturedata.dstport = tcp.DestinationPort;
+                        }
+                        if (PacketDotNet.IPProtocolType.UDP == ipPacket.Protocol)
+                        {
+                            PacketDotNet.UdpPacket udp = (PacketDotNet.UdpPacket)packet.Extract(typeof(PacketDotNet.UdpPacket));
+                            capturedata.protocol = "215";
+                            capturedata.srcport = udp.SourcePort;
+                            capturedata.dstport = udp.DestinationPort;
+                        }
+                        // For an IP packet that is neither TCP nor UDP, protocol stays null and
+                        // both ports stay 0; such entries match no port range in Whitelist.
+                        capturedata.dstip = ipPacket.DestinationAddress.ToString();
+                        capturedata.srcip = ipPacket.SourceAddress.ToString();
+                        lock (QueueLock)
+                        {
+                            PacketQueue.Add(capturedata);
+                        }
+                    }
+                }
+            }   
+            catch (Exception ex)
+            {
+                EventLogger.LogEvent("networklog add queue failed with message: " + ex.Message, EventLogEntryType.Warning);
+            }
+        }
+
+        /// <summary>
+        /// Returns true when a port falls inside any configured range for its protocol: for TCP the
+        /// source ranges are checked first, then the destination ranges. Bounds are inclusive, so a
+        /// range 1000-2000 matches both 1000 and 2000.
+        /// </summary>
+        private static bool Whitelist(string protocol, int dstport, int srcport)
+        {
+            bool done = false;
+            int i = 0;
+            switch (protocol)
+            {
+                case "214":
+                    if (Class.Whitelist_SRCTCP_Start.Count >= 1)
+                    {
+                        for (i = 0; i < Class.Whitelist_SRCTCP_Start.Count; i++)
+                        {
+                            // Start and End lists are parallel: index i of each holds the two ends
+                            // of the same range, always added in pairs with the smaller end first.
+                            if (srcport >= Class.Whitelist_SRCTCP_Start[i] && srcport <= Class.Whitelist_SRCTCP_End[i])
+                            {
+                                done = true;
+                                break;
+                            }
+                        }
+                    }
+                    if (!done && Class.Whitelist_DSTTCP_Start.Count >= 1)
+                    {
+                        for (i = 0; i < Class.Whitelist_DSTTCP_Start.Count; i++)
+                        {
+                            if (dstport >= Class.Whitelist_DSTTCP_Start[i] && dstport <= Class.Whitelist_DSTTCP_End[i])
+                            {
+                                done = true;
+                                break;
+                            }
+                        }
+                    }
+                    break;
+                case "215":
+                    if (Class.Whitelist_SRCUDP_Start.Count >= 1)
+                    {
+                        for (i = 0; i < Class.Whitelist_SRCUDP_Start.Count; i++)
+                        {
+                            if (srcport >= Class.Whitelist_SRCUDP_Start[i] && srcport <= Class.Whitelist_SRCUDP_End[i])
+                            {
+                                done = true;
+                                break;
+                            }
+                        }
+                    }
+                    if (!done && Class.Whitelist_DSTUDP_Start.Count >= 1)
+                    {
+                        for (i = 0; i < Class.Whitelist_DSTUDP_Start.Count; i++)
+                        {
+                            if (dstport >= Class.Whitelist_DSTUDP_Start[i] && dstport <= Class.Whitelist_DSTUDP_End[i])
+                            {
+                                done = true;
+                                break;
+                            }
+                        }
+                    }
+                    break;
+                // A null or unknown protocol code is never whitelisted.
+                default:
+                    done = false;
+                    break;
+            }
+            return done;
+        }
+
+        /// <summary>
+        /// Runs "netstat -a -n -o" and takes the owning PID from the first row that contains
+        /// "ip:port". Returns "Unknown" when no row matches, and null if netstat or the lookup
+        /// throws.
+        /// </summary>
+        private static string Processname(string ip, int dstport)
+        {
+            string substring = null;
+            try
+            {
+                using (Process p = new Process())
+                {
+                    ProcessStartInfo ps = new ProcessStartInfo();
+                    ps.Arguments = "-a -n -o";
+                    ps.FileName = "netstat.exe";
+                    ps.UseShellExecute = false;
+                    ps.WindowStyle = ProcessWindowStyle.Hidden;
+                    ps.RedirectStandardInput = true;
+                    ps.RedirectStandardOutput = true;
+                    ps.RedirectStandardError = true;
+                    p.StartInfo = ps;
+                    p.Start();
+
+                    StreamReader stdOutput = p.StandardOutput;
+                    string output = stdOutput.ReadToEnd();
+                    string exitStatus = p.ExitCode.ToString();
+                    ip = String.Format(ip + ":" + dstport.ToString());
+                    string[] rows = Regex.Split(output, "\r\n");
+
+                    foreach (string row in rows)
+                    {
+                        if (row.Contains(ip))
+                        {
+                            string[] tokens = Regex.Split(row, "\\s+");
+                            if (tokens.Length > 4 & (tokens[1].Equals("UDP") || tokens[1].Equals("TCP")))
+                            {
+                                // netstat -o rows have no state column for UDP, so the PID is the
+                                // fifth token for UDP and the sixth for TCP; a leading space on
+                                // each row makes tokens[0] empty.
+                                substring = tokens[1] == "UDP" ? LookupProcess(Convert.ToInt32(tokens[4])) : LookupProcess(Convert.ToInt32(tokens[5]));
+                                break;
+                            }
+                        }
+                    }
+                    if (String.IsNullOrEmpty(substring))
+                    {
+                        substring = "Unknown";
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                EventLogger.LogEvent("queue process failed with message: " + e.Message, EventLogEntryType.Warning);
+            }
+            return substring;
+        }
+
+        /// <summary>
+        /// Worker loop: it polls the queue every 250 ms while empty and stops only when
+        /// BackgroundThreadStop is set, after the current batch is finished.
+        /// </summary>
+        private static void BackgroundThread()
+        {
+            while (!BackgroundThreadStop)
+            {
+                bool NoPackets = false;
+                lock (QueueLock)
+                {
+                    if (PacketQueue.Count == 0)
+                    {
+                        NoPackets = true;
+                    }
+                }
+
+                if (NoPackets)
+                {
+                    Thread.Sleep(250);
+                    continue;
+                }
+
+                List<Capturedata> capturequeue = null;
+                lock (QueueLock)
+                {
+                    // The whole list is swapped out under the lock so the capture callback can
+                    // keep adding to a fresh list while this batch is processed without holding
+                    // the lock.
+                    capturequeue = PacketQueue;
+                    PacketQueue = new List<Capturedata>();
+                }
+             
+                foreach (Capturedata capturedata in capturequeue)
+                {
+                    try
+                    {
+                        bool skip = false;
+
+                        skip = Whitelist(capturedata.protocol, capturedata.dstport, capturedata.srcport);
+
+                        string Process_name = null;
+                        Process_name = Processname(capturedata.dstip, capturedata.dstport);
+
+                        // With Skip_System_Use set, connections whose process cannot be found in
+                        // netstat are dropped as well as whitelisted ones.
+                        if (Process_name == "Unknown" && Class.b_System)
+                        {
+                            skip = true;
+                        }
+                        if (!skip)
+                        {
+                            // Consecutive entries to the same destination IP are merged into one
+                            // summary line; only the first entry's process, ports and protocol are
+                            // kept, and later ones just raise the count.
+                            if (lastdstIP == capturedata.dstip)
+                            {
+                                sameipcount = sameipcount + 1;
+                            }
+                            else
+                            {
+                                // A new destination flushes the summary of the previous run before
+                                // it is replaced, so each run is reported once, with its final
+                                // count.
+                                if (!String.IsNullOrEmpty(lastdstIP))
+                                {
+                                    if (Class.b_SYSLOG)
+                                    {
+                                        SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                                    }
+                                    if (Class.b_FILE)
+                                    {
+                                        FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                                    }
+                                    if (Environment.UserInteractive)
+                                    {
+                                        ConsoleSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                                    }
+                                }
+
+                                // The summary fields are also read and reset by the timer callback
+                                // on another thread, so they are replaced together under Lock.
+                                lock (Lock)
+                                {
+                                    lastdstIP = capturedata.dstip;
+                                    lastsrcIP = capturedata.srcip;
+                                    lastProtocol = capturedata.protocol;
+                                    lastPort = capturedata.dstport;
+                                    lastsrcPort = capturedata.srcport;
+                                    lastProcess = Process_name;
+                                    sameipcount = 1;
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        EventLogger.LogEvent("queue process failed with message: " + e.Message, EventLogEntryType.Warning);
+                    }
+                }
+            }
+        }
+
+        private static void SyslogSend(String name, String protocol, String dstip, String srcip, int dstport, int count, int srcport)
+        {
+            StringBuilder builder = new StringBuilder();
+            builder.Append("<");
+            builder.Append(protocol);
+            builder.Append(">");
+            builder.Append(" ");
+            builder.Append(name);
+            builder.Append(" --> " + srcip + ":");
+            builder.Append(srcport);
+            builder.Append(" >> ");
+            builder.Append(dstip);
+            builder.Append(":");
+            builder.Append(dstport);
+            builder.Append(" [" + count + "]");
+
+            // Only socket errors are caught here; any other exception reaches the caller's
+            // handler.
+            UdpClient syslogClient = new UdpClient();
+            try
+            {
+                string outMsg = builder.ToString();
+                Byte[] sendBytes = Encoding.UTF8.GetBytes(outMsg);
+                syslogClient.Send(sendBytes, sendBytes.Length, Class.SYSLOGIP, 514);
+                syslogClient.Close();
+            }
+            catch (SocketException e)
+            {
+                EventLogger.LogEvent("syslog send failed with message: " + e.Message, EventLogEntryType.Warning);
+            }
+        }
+
+        private static void ConsoleSend(String name, String protocol, String dstip, String srcip, int dstport, int count, int srcport)
+        {
+            StringBuilder builder = new StringBuilder();
+            builder.Append("<");
+            builder.Append(protocol);
+            builder.Append(">");
+            builder.Append(" ");
+            builder.Append(name);
+            builder.Append(" --> " + srcip + ":");
+            builder.Append(srcport);
+            builder.Append(" >> ");
+            builder.Append(dstip);
+            builder.Append(":");
+            builder.Append(dstport);
+            builder.Append(" [" + count + "]");
+
+            try
+            {
+                Console.WriteLine(builder.ToString());
+            }
+            catch (SocketException e)
+            {
+                Console.WriteLine(e.Message.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Appends one line, prefixed with the current time and "SYRETECFile", to
+        /// Log\Network_yyyyMMdd.log next to the executable, so a new file is used each day. The Log
+        /// directory is created in Main.
+        /// </summary>
+        private static void FileSend(String name, String protocol, String dstip, String srcip, int dstport, int count, int srcport)
+        {
+            try
+            {
+                StringBuilder builder = new StringBuilder();
+                builder.Append("<");
+                builder.Append(protocol);
+                builder.Append(">");
+                builder.Append(" ");
+                builder.Append(name);
+                builder.Append(" --> " + srcip + ":");
+                builder.Append(srcport);
+                builder.Append(" >> ");
+                builder.Append(dstip);
+                builder.Append(":");
+                builder.Append(dstport);
+                builder.Append(" [" + count + "]");
+
+                string filepath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                filepath = filepath + "\\Log\\Network_";
+                filepath = filepath + DateTime.Now.ToString("yyyyMMdd");
+                filepath = filepath + ".log";
+                // OpenOrCreate with a seek to the end appends to the file rather than overwriting
+                // it.
+                FileStream fs = new FileStream(filepath, FileMode.OpenOrCreate, FileAccess.Write);
+                StreamWriter sw = new StreamWriter(fs);
+                sw.BaseStream.Seek(0, SeekOrigin.End);
+                sw.WriteLine("{0} {1} ||{2}", DateTime.Now.ToString(), "SYRETECFile", builder.ToString());
+                sw.Close();
+                fs.Close();
+            }
+            catch (SocketException e)
+            {
+                EventLogger.LogEvent("filesend failed with message: " + e.Message, EventLogEntryType.Warning);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.ServiceName = "SYRETECNetwork";
+        }
+
+        /// <summary>
+        /// Opens the configured capture device in promiscuous mode and applies the filter built in
+        /// Main. Returns false on any failure so OnStart can retry.
+        /// </summary>
+        public static bool Devicestart()
+        {
+            try
+            {
+                device = CaptureDeviceList.Instance[Class.intDevice];
+                device.OnPacketArrival += new PacketArrivalEventHandler(device_OnPacketArrival);
+                int readTimeoutMilliseconds = 1000;
+                device.Open(DeviceMode.Promiscuous, readTimeoutMilliseconds);
+                // Frames addressed to this adapter's own MAC are excluded, so the capture only
+                // sees traffic that is not destined to this machine's adapter.
+                Class.filter_temp = Class.filter_temp + " and not ether dst " + device.MacAddress;
+                device.Filter = Class.filter_temp;
+                device.StartCapture();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Tries to start the device up to 10 times, 500 ms apart. The queue is created before the
+        /// worker thread and timer start because both dereference PacketQueue.
+        /// </summary>
+        protected override void OnStart(string[] args)
+        {
+            int count = 0;
+            bool check_device = false;
+            try
+            {
+                for (; count != 10; count++)
+                {
+                    check_device = Devicestart();
+                    Thread.Sleep(500);
+                    if (check_device == true)
+                    {
+                        PacketQueue = new List<Capturedata>();
+                        workThread = new Thread(new ThreadStart(BackgroundThread));
+                        workThread.Start();
+                        lastpacketTimer = new System.Timers.Timer(60000);
+                        lastpacketTimer.Elapsed += new ElapsedEventHandler(lastpacketSend);
+                        lastpacketTimer.Enabled = true;
+                        lastpacketTimer.Start();
+                        break;
+                    }
+                }
+                // If every attempt fails, the process exits with code 1 after logging the failure.
+                if (check_device == false)
+                {
+                    EventLogger.LogEvent("Fail to start service.", EventLogEntryType.Warning);
+                    if (lastpacketTimer != null)
+                        lastpacketTimer.Stop();
+                    Environment.Exit(1);
+                }
+            }
+            catch (Exception e)
+            {
+                EventLogger.LogEvent("service start failed with message: " + e.Message, EventLogEntryType.Warning);
+            }
+        }
+
+        /// <summary>
+        /// Stops capture first so no new packets arrive, then waits for the worker thread to empty
+        /// the queue before signalling it to stop and joining it.
+        /// </summary>
+        protected override void OnStop()
+        {
+            if(lastpacketTimer != null)
+                lastpacketTimer.Stop();
+            if (device != null)
+            {
+                device.StopCapture();
+                device.Close();
+            }
+
+            if (PacketQueue != null)
+            {
+                while (PacketQueue.Count != 0)
+                {
+                    Thread.Sleep(10);
+                }
+                BackgroundThreadStop = true;
+                workThread.Join();
+            }
+        }
+
+        /// <summary>
+        /// Reads a key from syretec.ini through the Win32 profile API. A missing key gives an empty
+        /// string, and values are cut to 254 characters.
+        /// </summary>
+        internal static String GetIniValue(string Section, string Key)
+        {
+            StringBuilder temp = new StringBuilder(255);
+            GetPrivateProfileString(Section, Key, "", temp, 255, localPath);
+            return temp.ToString();
+        }
+
+        /// <summary>
+        /// The service counts as installed when its Status can be read; any exception, such as the
+        /// service not existing, means not installed.
+        /// </summary>
+        private static bool IsInstalled()
+        {
+            using (ServiceController controller =
+                new ServiceController("SYRETECNetwork"))
+            {
+                try
+                {
+                    ServiceControllerStatus status = controller.Status;
+                }
+                catch
+                {
+                    return false;
+                }
+                return true;
+            }
+        }
+
+        private static bool IsRunning()
+        {
+            using (ServiceController controller =
+                new ServiceController("SYRETECNetwork"))
+            {
+                if (!IsInstalled()) return false;
+                return (controller.Status == ServiceControllerStatus.Running);
+            }
+        }
+
+        /// <summary>
+        /// Builds an installer for this assembly; UseNewContext gives each run its own install log
+        /// context.
+        /// </summary>
+        private static AssemblyInstaller GetInstaller()
+        {
+            AssemblyInstaller installer = new AssemblyInstaller(
+                typeof(SYRETECNetwork).Assembly, null);
+            installer.UseNewContext = true;
+            return installer;
+        }
+
+        /// <summary>
+        /// Installs and commits; if either step fails, it tries a rollback and rethrows the
+        /// original error. Does nothing if already installed.
+        /// </summary>
+        private static void InstallService()
+        {
+            if (IsInstalled()) return;
+
+            try
+            {
+                using (AssemblyInstaller installer = GetInstaller())
+                {
+                    IDictionary state = new Hashtable();
+                    try
+                    {
+                        installer.Install(state);
+                        installer.Commit(state);
+                    }
+                    catch
+                    {
+                        try
+                        {
+                            installer.Rollback(state);
+                        }
+                        catch { }
+                        throw;
+                    }
+                }
+            }
+            catch
+            {
+                throw;
+            }
+        }
+
+        private static void UninstallService()
+        {
+            if (!IsInstalled()) return;
+            try
+            {
+                using (AssemblyInstaller installer = GetInstaller())
+                {
+                    IDictionary state = new Hashtable();
+                    try
+                    {
+                        installer.Uninstall(state);
+                    }
+                    catch
+                    {
+                        throw;
+                    }
+                }
+            }
+            catch
+            {
+                throw;
+            }
+        }
+
+        private static void StartService()
+        {
+            if (!IsInstalled()) return;
+
+            using (ServiceController controller =
+                new ServiceController("SYRETECNetwork"))
+            {
+                try
+                {
+                    if (controller.Status != ServiceControllerStatus.Running)
+                    {
+                        controller.Start();
+                        controller.WaitForStatus(ServiceControllerStatus.Running,
+                            TimeSpan.FromSeconds(10));
+                    }
+                }
+                catch
+                {
+                    throw;
+                }
+            }
+        }
+
+        private static void StopService()
+        {
+            if (!IsInstalled()) return;
+
+            using (ServiceController controller =
+                new ServiceController("SYRETECNetwork"))
+            {
+                try
+                {
+                    if (controller.Status != ServiceControllerStatus.Stopped)
+                    {
+                        controller.Stop();
+                        controller.WaitForStatus(ServiceControllerStatus.Stopped,
+                            TimeSpan.FromSeconds(10));
+                    }
+                }
+                catch
+                {
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// With no arguments it loads syretec.ini and runs as a service, or in the console when
+        /// interactive. "-i" installs and starts the service, "-u" stops and uninstalls it, and any
+        /// other argument count prints the usage.
+        /// </summary>
+        static void Main(string[] args)
+        {
+            try
+            {
+                SYRETECNetwork _service = new SYRETECNetwork();
+                if (Environment.UserInteractive)
+                {
+                    Console.WriteLine("SYRETEC Network Version:" + Assembly.GetExecutingAssembly().GetName().Version);
+                }
+                if (args.Length == 0)
+                {
+                    List<UInt16> Whitelist_DSTTCP = new List<UInt16>();
+                    List<UInt16> Whitelist_DSTUDP = new List<UInt16>();
+                    List<UInt16> Whitelist_SRCTCP = new List<UInt16>();
+                    List<UInt16> Whitelist_SRCUDP = new List<UInt16>();
+
+                    localPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                    try
+                    {
+                        System.IO.Directory.CreateDirectory(localPath + "\\Log");
+                    }
+                    catch (IOException)
+                    {
+                    }
+                    localPath += "\\syretec.ini";
+                    FileInfo fi = new FileInfo(localPath);
+                    if (!fi.Exists)
+                    {
+                        if (Environment.UserInteractive)
+                        {
+                            Console.WriteLine("can't read syretec.ini file. you must check syretec.ini file.");
+                            Console.WriteLine("press any key to stop.");
+                            Console.ReadKey(true);
+                        }
+                        else
+                        {
+                            EventLogger.LogEvent("can't read syretec.ini file. you must check syretec.ini file.", EventLogEntryType.Warning);
+                        }
+                        return;
+                    }
+
+                    {
+                        // Boolean settings are on only for the exact lowercase text "true";
+                        // anything else, including "True", turns them off.
+                        string filetype = SYRETECNetwork.GetIniValue("General", "File");
+                        Class.b_FILE = (filetype == "true" ? true : false);
+
+                        string syslog = SYRETECNetwork.GetIniValue("General", "Syslog");
+                        Class.b_SYSLOG = (syslog == "true" ? true : false);
+                        if (Class.b_SYSLOG)
+                        {
+                            Class.SYSLOGIP = SYRETECNetwork.GetIniValue("General", "Syslog_IP");
+                            if (string.IsNullOrEmpty(Class.SYSLOGIP))
+                            {
+                                if (Environment.UserInteractive)
+                                {
+                                    Console.WriteLine("syslog ip empty. you must check syretec.ini file.");
+                                    Console.WriteLine("press any key to stop.");
+                                    Console.ReadKey(true);
+                                }
+                                else
+                                {
+                                    EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
+                                }
+                                EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
+                                return;
+                            }
+                        }
+                    }
+
+                    {
+                        string device = SYRETECNetwork.GetIniValue("Network", "Device");
+                        // The device number indexes the capture device list in Devicestart; an
+                        // empty or non-numeric value throws here and is reported by the outer
+                        // handler.
+                        Class.intDevice = Convert.ToInt16(device);
+                        string Trust_IP = SYRETECNetwork.GetIniValue("Network", "Trust_IP");
+                        String[] byIP;
+                        String[] subIP;
+                        if (!String.IsNullOrEmpty(Trust_IP))
+                        {
+                            byIP = Trust_IP.Split(',');
+                        }
+                        else
+                        {
+                            byIP = null;
+                        }
+                        string Trust_ServicePort_TCP = SYRETECNetwork.GetIniValue("Network", "Trust_ServicePort_TCP");
+                        String[] byRang_ServiceTCP;
+                        if (!String.IsNullOrEmpty(Trust_ServicePort_TCP))
+                        {
+                            byRang_ServiceTCP = Trust_ServicePort_TCP.Split(',');
+                        }
+                        else
+                        {
+                            byRang_ServiceTCP = null;
+                        }
+                        string Trust_ServicePort_UDP = SYRETECNetwork.GetIniValue("Network", "Trust_ServicePort_UDP");
+                        String[] byRang_ServiceUDP;
+                        if (!String.IsNullOrEmpty(Trust_ServicePort_UDP))
+                        {
+                            byRang_ServiceUDP = Trust_ServicePort_UDP.Split(',');
+                        }
+                        else
+                        {
+                            byRang_ServiceUDP = null;
+                        }
+                        string Trust_DestinationPort_TCP = SYRETECNetwork.GetIniValue("Network", "Trust_DestinationPort_TCP");
+                        String[] byRang_DestinationTCP;
+                        if (!String.IsNullOrEmpty(Trust_DestinationPort_TCP))
+                        {
+                            byRang_DestinationTCP = Trust_DestinationPort_TCP.Split(',');
+                        }
+                        else
+                        {
+                            byRang_DestinationTCP = null;
+                        }
+                        string Trust_DestinationPort_UDP = SYRETECNetwork.GetIniValue("Network", "Trust_DestinationPort_UDP");
+                        String[] byRang_DestinationUDP;
+                        if (!String.IsNullOrEmpty(Trust_DestinationPort_UDP))
+                        {
+                            byRang_DestinationUDP = Trust_DestinationPort_UDP.Split(',');
+                        }
+                        else
+                        {
+                            byRang_DestinationUDP = null;
+                        }
+
+                        string Skip_System_Use = SYRETECNetwork.GetIniValue("Network", "Skip_System_Use");
+                        Class.b_System = (Skip_System_Use == "true" ? true : false);
+
+                        if (byIP != null)
+                        {
+                            foreach (string ip in byIP)
+                            {
+                                Regex regex1 = new Regex("/", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                                subIP = regex1.Split(ip, 2);
+                                if (subIP.Length == 2)
+                                {
+                                    StringBuilder ippart = new StringBuilder();
+                                    string[] ipFragments = subIP[0].Split('.');
+                                    if (ipFragments.Length == 4)
+                                    {
+                                        if (subIP[1] == "24")
+                                        {
+                                            ippart.Append(ipFragments[0]);
+                                            ippart.Append(".");
+                                            ippart.Append(ipFragments[1]);
+                                            ippart.Append(".");
+                                            ippart.Append(ipFragments[2]);
+                                            Class.Whitelist_Net.Add(ippart.ToString());
+                                        }
+
+                                        if (subIP[1] == "16")
+                                        {
+                                            ippart.Append(ipFragments[0]);
+                                            ippart.Append(".");
+                                            ippart.Append(ipFragments[1]);
+                                            Class.Whitelist_Net.Add(ippart.ToString());
+                                        }
+
+                                        if (subIP[1] == "8")
+                                        {
+                                            ippart.Append(ipFragments[0]);
+                                            Class.Whitelist_Net.Add(ippart.ToString());
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    string[] ipFragments = subIP[0].Split('.');
+                                    if (ipFragments.Length == 4)
+                                    {
+                                        Class.Whitelist_IP.Add(subIP[0]);
+                                    }
+                                }
+                            }
+                        }
+
+                        if (byRang_ServiceTCP != null)
+                        {
+                            foreach (string scport_tcp in byRang_ServiceTCP)
+                            {
+                                Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                                String[] SCPort;
+                                SCPort = regex1.Split(scport_tcp, 2);
+                                // An "a-b" entry becomes an inclusive range checked in Whitelist,
+                                // with the ends ordered so "2000-1000" is stored as 1000 to 2000.
+                                // A single port goes into the capture filter instead, and a value
+                                // outside 0-65535 or non-numeric throws.
+                                if (SCPort.Length == 2)
+                                {
+                                    UInt16 output1 = Convert.ToUInt16(SCPort[0]);
+                                    UInt16 output2 = Convert.ToUInt16(SCPort[1]);
+                                    if (output1 < output2)
+                                    {
+                                        Class.Whitelist_SRCTCP_Start.Add(output1);
+                                        Class.Whitelist_SRCTCP_End.Add(output2);
+                                    }
+                                    else
+                                    {
+                                        Class.Whitelist_SRCTCP_Start.Add(output2);
+                                        Class.Whitelist_SRCTCP_End.Add(output1);
+                                    }
+                                }
+                                else
+                                {
+                                    UInt16 output = Convert.ToUInt16(scport_tcp);
+                                    Whitelist_SRCTCP.Add(output);
+                                }
+                            }
+                        }
+
+                        if (byRang_ServiceUDP != null)
+                        {
+                            foreach (string scport_udp in byRang_ServiceUDP)
+                            {
+                                Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                                String[] SCPort;
+                                SCPort = regex1.Split(scport_udp, 2);
+                                if (SCPort.Length == 2)
+                                {
+                                    UInt16 output1 = Convert.ToUInt16(SCPort[0]);
+                                    UInt16 output2 = Convert.ToUInt16(SCPort[1]);
+                                    if (output1 < output2)
+                                    {
+                                        Class.Whitelist_SRCUDP_Start.Add(output1);
+                                        Class.Whitelist_SRCUDP_End.Add(output2);
+                                    }
+                                    else
+                                    {
+                                        Class.Whitelist_SRCUDP_Start.Add(output2);
+                                        Class.Whitelist_SRCUDP_End.Add(output1);
+                                    }
+                                }
+                                else
+                                {
+                                    UInt16 output = Convert.ToUInt16(scport_udp);
+                                    Whitelist_SRCUDP.Add(output);
+                                }
+                            }
+                        }
+
+                        if (byRang_DestinationTCP != null)
+                        {
+                            foreach (string scport_tcp in byRang_DestinationTCP)
+                            {
+                                Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                                String[] SCPort;
+                                SCPort = regex1.Split(scport_tcp, 2);
+                                if (SCPort.Length == 2)
+                                {
+                                    UInt16 output1 = Convert.ToUInt16(SCPort[0]);
+                                    UInt16 output2 = Convert.ToUInt16(SCPort[1]);
+                                    if (output1 < output2)
+                                    {
+                                        Class.Whitelist_DSTTCP_Start.Add(output1);
+                                        Class.Whitelist_DSTTCP_End.Add(output2);
+                                    }
+                                    else
+                                    {
+                                        Class.Whitelist_DSTTCP_Start.Add(output2);
+                                        Class.Whitelist_DSTTCP_End.Add(output1);
+                                    }
+                                }
+                                else
+                                {
+                                    UInt16 output = Convert.ToUInt16(scport_tcp);
+                                    Whitelist_DSTTCP.Add(output);
+                                }
+                            }
+                        }
+
+                        if (byRang_DestinationUDP != null)
+                        {
+                            foreach (string scport_udp in byRang_DestinationUDP)
+                            {
+                                Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                                String[] SCPort;
+                                SCPort = regex1.Split(scport_udp, 2);
+                                if (SCPort.Length == 2)
+                                {
+                                    UInt16 output1 = Convert.ToUInt16(SCPort[0]);
+                                    UInt16 output2 = Convert.ToUInt16(SCPort[1]);
+                                    if (output1 < output2)
+                                    {
+                                        Class.Whitelist_DSTUDP_Start.Add(output1);
+                                        Class.Whitelist_DSTUDP_End.Add(output2);
+                                    }
+                                    else
+                                    {
+                                        Class.Whitelist_DSTUDP_Start.Add(output2);
+                                        Class.Whitelist_DSTUDP_End.Add(output1);
+                                    }
+                                }
+                                else
+                                {
+                                    UInt16 output = Convert.ToUInt16(scport_udp);
+                                    Whitelist_DSTUDP.Add(output);
+                                }
+                            }
+                        }
+
+                        // Builds a BPF expression that excludes every trusted network, host and
+                        // single port, for example "(tcp or udp) and not dst net 10 and not tcp
+                        // dst port 80". Devicestart later appends the own-MAC exclusion to it.
+                        StringBuilder temp_string = new StringBuilder();
+                        temp_string.Append("(tcp or udp) ");
+
+                        // No leading space is needed here because the base text ends with a space;
+                        // later groups start with " and ".
+                        if (Class.Whitelist_Net.Count >= 1)
+                        {
+                            temp_string.Append("and ");
+                            for (int i = 0; i < Class.Whitelist_Net.Count; i++)
+                            {
+                                temp_string.Append("not ");
+                                temp_string.Append("dst net ");
+                                temp_string.Append(Class.Whitelist_Net[i]);
+                                if (i != (Class.Whitelist_Net.Count - 1))
+                                {
+                                    temp_string.Append(" and ");
+                                }
+                            }
+                        }
+
+                        if (Class.Whitelist_IP.Count >= 1)
+                        {
+                            temp_string.Append(" and ");
+                            for (int i = 0; i < Class.Whitelist_IP.Count; i++)
+                            {
+                                temp_string.Append("not ");
+                                temp_string.Append("dst host ");
+                                temp_string.Append(Class.Whitelist_IP[i]);
+                                if (i != (Class.Whitelist_IP.Count - 1))
+                                {
+                                    temp_string.Append(" and ");
+                                }
+                            }
+                        }
+
+                        if (Whitelist_SRCTCP.Count >= 1)
+                        {
+                            temp_string.Append(" and ");
+                            for (int i = 0; i < Whitelist_SRCTCP.Count; i++)
+                            {
+                                temp_string.Append("not ");
+                                temp_string.Append("tcp src port ");
+                                temp_string.Append(Whitelist_SRCTCP[i]);
+                                if (i != (Whitelist_SRCTCP.Count - 1))
+                                {
+                                    temp_string.Append(" and ");
+                                }
+                            }
+                        }
+
+                        if (Whitelist_DSTTCP.Count >= 1)
+                        {
+                            temp_string.Append(" and ");
+                            for (int i = 0; i < Whitelist_DSTTCP.Count; i++)
+                            {
+                                temp_string.Append("not ");
+                                temp_string.Append("tcp dst port ");
+                                temp_string.Append(Whitelist_DSTTCP[i]);
+                                if (i != (Whitelist_DSTTCP.Count - 1))
+                                {
+                                    temp_string.Append(" and ");
+                                }
+                            }
+                        }
+
+                        if (Whitelist_SRCUDP.Count >= 1)
+                        {
+                            temp_string.Append(" and ");
+                            for (int i = 0; i < Whitelist_SRCUDP.Count; i++)
+                            {
+                                temp_string.Append("not ");
+                                temp_string.Append("udp src port ");
+                                temp_string.Append(Whitelist_SRCUDP[i]);
+                                if (i != (Whitelist_SRCUDP.Count - 1))
+                                {
+                                    temp_string.Append(" and ");
+                                }
+                            }
+                        }
+
+                        if (Whitelist_DSTUDP.Count >= 1)
+                        {
+                            temp_string.Append(" and ");
+                            for (int i = 0; i < Whitelist_DSTUDP.Count; i++)
+                            {
+                                temp_string.Append("not ");
+                                temp_string.Append("udp dst port ");
+                                temp_string.Append(Whitelist_DSTUDP[i]);
+                                if (i != (Whitelist_DSTUDP.Count - 1))
+                                {
+                                    temp_string.Append(" and ");
+                                }
+                            }
+                        }
+
+                        Class.filter_temp = temp_string.ToString();
+
+                        // Run under the service control manager when not interactive; otherwise
+                        // the same OnStart and OnStop run from the console until a key is pressed.
+                        if (!Environment.UserInteractive)
+                        {
+                            ServiceBase.Run(_service);
+                        }
+                        else
+                        {
+                            try
+                            {
+                                string filepath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                                filepath = filepath + "\\log";
+                                Console.WriteLine("Starting...");
+                                _service.OnStart(args);
+                                Console.WriteLine("Monitoring");
+                                Console.WriteLine("     Device: {0}", SYRETECNetwork.device.Description);
+                                Console.WriteLine("");
+                                Console.WriteLine("Logging");
+                                Console.WriteLine("     Syslog Send: {0}", Class.b_SYSLOG.ToString());
+                                Console.WriteLine("     Syslog IP: {0}", Class.SYSLOGIP);
+                                Console.WriteLine("     File Write: {0}", Class.b_FILE.ToString());
+                                Console.WriteLine("     File log Path: {0}", filepath);
+                                Console.WriteLine("");
+                                Console.WriteLine("Filter");
+                                Console.WriteLine("     Trust IP: {0}", Trust_IP);
+                                Console.WriteLine("     Trust DST TCP: {0}", Trust_DestinationPort_TCP);
+                                Console.WriteLine("     Trust DST UDP: {0}", Trust_DestinationPort_UDP);
+                                Console.WriteLine("     Trust SRC TCP: {0}", Trust_ServicePort_TCP);
+                                Console.WriteLine("     Trust SRC UDP: {0}", Trust_ServicePort_UDP);
+
+                                Console.WriteLine("     Skip System Use: {0}", Class.b_System);
+                                Console.WriteLine("");
+                                Console.WriteLine("System running; press any key to stop");
+                                Console.ReadKey(true);
+                                _service.OnStop();
+                                Console.WriteLine("System stopped");
+                            }
+                            catch (Exception e)
+                            {
+                                Console.WriteLine(e.ToString());
+                                return;
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    try
+                    {
+                        if (args.Length == 1)
+                        {
+                            switch (args[0])
+                            {
+                                case "-i":
+                                    InstallService();
+                                    StartService();
+                                    Console.WriteLine("Success to install services of SYRETEC Network");
+                                    break;
+                                case "-u":
+                                    StopService();
+                                    UninstallService();
+                                    Console.WriteLine("Success to uninstall services of SYRETEC Network");
+                                    break;
+                                default:
+                                    throw new ArgumentException("Unknown option: " + args[0]);
+                            }
+                        }
+                        else
+                        {
+                            Console.WriteLine("Option");
+                            Console.WriteLine("     -i: install services of SYRETEC Network");
+                            Console.WriteLine("     -u: uninstall services of SYRETEC Network");
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("SYRETEC Network Error: " + e.Message);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                if (Environment.UserInteractive)
+                {
+                    Console.WriteLine("Can't start with message: {0}", e.Message);
+                    Console.WriteLine("press any key to stop");
+                    Console.ReadKey(true);
+
+                }
+                else
+                {
+                    EventLogger.LogEvent("SYRETEC Event Error: {0}" + e.Message, EventLogEntryType.Warning);
+                }
+            }
+        }
+    }
+}

@@ -115,22 +115,22 @@ namespace Syretec
         /// Capture callback: it only copies addresses, ports and protocol into the queue, leaving
         /// whitelist checks and process lookup, which start netstat, to the worker thread.
         /// </summary>
-        static void device_OnPacketArrival(object sender, CaptureEventArgs e)
+        static void device_OnPacketArrival(object sender, PacketCapture e)
         {
-            var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+            var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
             try
             {
                 // Only Ethernet frames are handled; other link-layer frames are dropped without
                 // being queued.
                 if (packet is EthernetPacket)
                 {
-                    var ipPacket = (PacketDotNet.IpPacket)packet.Extract(typeof(PacketDotNet.IpPacket));
+                    var ipPacket = packet.Extract<PacketDotNet.IPPacket>();
                     if (ipPacket != null)
                     {
                         Capturedata capturedata = new Capturedata();
-                        if (PacketDotNet.IPProtocolType.TCP == ipPacket.Protocol)
+                        if (PacketDotNet.ProtocolType.Tcp == ipPacket.Protocol)
                         {
-                            PacketDotNet.TcpPacket tcp = (PacketDotNet.TcpPacket)packet.Extract(typeof(PacketDotNet.TcpPacket));
+                            PacketDotNet.TcpPacket tcp = packet.Extract<PacketDotNet.TcpPacket>();
                             // The protocol field carries a code, "214" for TCP and "215" for UDP,
                             // that Whitelist switches on and that every output writes inside the
                             // leading angle brackets.
@@ -138,9 +138,9 @@ namespace Syretec
                             capturedata.srcport = tcp.SourcePort;
                             capturedata.dstport = tcp.DestinationPort;
                         }
-                        if (PacketDotNet.IPProtocolType.UDP == ipPacket.Protocol)
+                        if (PacketDotNet.ProtocolType.Udp == ipPacket.Protocol)
                         {
-                            PacketDotNet.UdpPacket udp = (PacketDotNet.UdpPacket)packet.Extract(typeof(PacketDotNet.UdpPacket));
+                            PacketDotNet.UdpPacket udp = packet.Extract<PacketDotNet.UdpPacket>();
                             capturedata.protocol = "215";
                             capturedata.srcport = udp.SourcePort;
                             capturedata.dstport = udp.DestinationPort;
@@ -516,7 +516,7 @@ namespace Syretec
                 device = CaptureDeviceList.Instance[Class.intDevice];
                 device.OnPacketArrival += new PacketArrivalEventHandler(device_OnPacketArrival);
                 int readTimeoutMilliseconds = 1000;
-                device.Open(DeviceMode.Promiscuous, readTimeoutMilliseconds);
+                device.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
                 // Frames addressed to this adapter's own MAC are excluded, so the capture only
                 // sees traffic that is not destined to this machine's adapter.
                 Class.filter_temp = Class.filter_temp + " and not ether dst " + device.MacAddress;

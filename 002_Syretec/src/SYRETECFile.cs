@@ -70,7 +70,7 @@ namespace Syretec
 
         private void InitializeComponent()
         {
-            this.ServiceName = "WHORUFIle";
+            this.ServiceName = "SYRETECFile";
         }
 
         /// <summary>

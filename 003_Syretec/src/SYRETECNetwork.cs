@@ -256,6 +256,7 @@ namespace Syretec
 
                     StreamReader stdOutput = p.StandardOutput;
                     string output = stdOutput.ReadToEnd();
+                    p.WaitForExit();
                     string exitStatus = p.ExitCode.ToString();
                     ip = String.Format(ip + ":" + dstport.ToString());
                     string[] rows = Regex.Split(output, "\r\n");

@@ -153,6 +153,7 @@ namespace Syretec.Tests
                     process.Kill();
             }
             process.WaitForExit();
+            Directory.Delete(Folder, true);
         }
     }
 }

@@ -74,9 +74,20 @@ namespace Syretec.Tests
         /// <summary>Messages written under source into the Application log past entry number from.</summary>
         public static List<string> Application(string source, int from)
         {
-            using (var eventLog = new EventLog("Application"))
-                return eventLog.Entries.Cast<EventLogEntry>().Skip(from)
-                    .Where(e => e.Source == source).Select(e => e.Message).ToList();
+            // Mono's file-based log throws on an entry that another process is still writing.
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    using (var eventLog = new EventLog("Application"))
+                        return eventLog.Entries.Cast<EventLogEntry>().Skip(from)
+                            .Where(e => e.Source == source).Select(e => e.Message).ToList();
+                }
+                catch (NullReferenceException) when (tries < 20)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
 
         public static bool WaitFor(Func<bool> done, int seconds = 20)

@@ -117,7 +117,8 @@ namespace Syretec
         /// </summary>
         static void device_OnPacketArrival(object sender, PacketCapture e)
         {
-            var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
+            var rawCapture = e.GetPacket();
+            var packet = PacketDotNet.Packet.ParsePacket(rawCapture.LinkLayerType, rawCapture.Data);
             try
             {
                 // Only Ethernet frames are handled; other link-layer frames are dropped without

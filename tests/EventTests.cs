@@ -10,11 +10,11 @@ namespace Syretec.Tests
         const string Ini = "[General]\nSyslog=true\nSyslog_IP=127.0.0.1\nFile=true\n"
             + "[Eventlog]\nSystem=true\nApplication=true\nLogin_Success=true\nLogin_Fail=true\nText={0}\n";
 
-        /// <summary>A logon message as Windows lays it out.</summary>
+        /// <summary>A logon message as Windows lays it out, with its network account name line.</summary>
         static string Logon(string account, string address, string process)
         {
             return "An account was logged on.\r\n\r\nSubject:\r\n\tAccount Name:\t\tSYSTEM\r\n\r\n"
-                + "New Logon:\r\n\tAccount Name:\t\t" + account + "\r\n\r\n"
+                + "New Logon:\r\n\tAccount Name:\t\t" + account + "\r\n\tNetwork Account Name:\t-\r\n\r\n"
                 + "Process Information:\r\n\tProcess Name:\t\t" + process + "\r\n\r\n"
                 + "Network Information:\r\n\tSource Network Address:\t" + address + "\r\n\tSource Port:\t\t0\r\n";
         }
@@ -45,8 +45,11 @@ namespace Syretec.Tests
                 Host.Write("Security", "TestSecurity", Logon("alice", "10.1.2.3", "C:\\Windows\\System32\\winlogon.exe"), EventLogEntryType.SuccessAudit, 4624);
                 Assert.True(Host.WaitFor(() => Reported(service, "<198> 10.1.2.3 --> alice", "<198> 10.1.2.3 --> alice")));
 
+                // Several logons written before one notification is handled are each reported.
                 Host.Write("Security", "TestSecurity", Logon("mallory", "10.9.8.7", "-"), EventLogEntryType.FailureAudit, 4625);
+                Host.Write("Security", "TestSecurity", Logon("trudy", "10.9.8.6", "-"), EventLogEntryType.FailureAudit, 4625);
                 Assert.True(Host.WaitFor(() => Reported(service, "<199> 10.9.8.7 --> mallory", "<199> 10.9.8.7 --> mallory")));
+                Assert.True(Host.WaitFor(() => Reported(service, "<199> 10.9.8.6 --> trudy", "<199> 10.9.8.6 --> trudy")));
 
                 Assert.DoesNotContain(service.Syslog(), m => m.Contains("2002"));
                 Assert.DoesNotContain(service.Log(), m => m.Contains("2002"));

@@ -26,5 +26,11 @@ namespace Syretec
         static public int SecurityLastCount = 0;
         static public int SystemLastCount = 0;
         static public int ApplicationLastCount = 0;
+        /// <summary>
+        /// Record numbers of the first entry in each log when it was last read.
+        /// </summary>
+        static public int SecurityFirstIndex = 0;
+        static public int SystemFirstIndex = 0;
+        static public int ApplicationFirstIndex = 0;
     }
 }

@@ -166,7 +166,7 @@ namespace Syretec
                             int i = 0;
                             foreach (var item in entries)
                             {
-                                if (item.Contains("계정 이름:"))
+                                if (item.TrimStart().StartsWith("계정 이름:"))
                                 {
                                     // \t 삭제
                                     string delword1 = item.Replace("\t", "");
@@ -176,7 +176,7 @@ namespace Syretec
                                     i++;
                                 }
 
-                                if (item.Contains("Account Name:"))
+                                if (item.TrimStart().StartsWith("Account Name:"))
                                 {
                                     // \t 삭제
                                     string delword1 = item.Replace("\t", "");
@@ -233,11 +233,14 @@ namespace Syretec
                                     byte[] syslogData = Encoding.UTF8.GetBytes(sb.ToString());
                                     // Standard syslog UDP port.
                                     syslogSocket.Send(syslogData, syslogData.Length, Class.Syslogip, 514);
-                                    syslogSocket.Close();
                                 }
                                 catch (SocketException SocketEx)
                                 {
                                     EventLogger.LogEvent("securitylog syslog send failed with message: " + SocketEx.Message, System.Diagnostics.EventLogEntryType.Warning);
+                                }
+                                finally
+                                {
+                                    syslogSocket.Close();
                                 }
                             }
 
@@ -253,17 +256,16 @@ namespace Syretec
                                     path += ".log";
 
                                     // OpenOrCreate together with the Seek to the end gives append
-                                    // behaviour. Other exceptions escape and end the worker
-                                    // thread.
-                                    FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
-                                    StreamWriter m_streamWriter = new StreamWriter(fs);
-                                    m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-                                    m_streamWriter.WriteLine(string.Format("{0} {1} ||{2}", DateTime.Now.ToString(), "JalvoLio", sb.ToString()));
-                                    m_streamWriter.Flush();
-                                    m_streamWriter.Close();
-                                    fs.Close();
+                                    // behaviour.
+                                    using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
+                                    using (StreamWriter m_streamWriter = new StreamWriter(fs))
+                                    {
+                                        m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                                        m_streamWriter.WriteLine(string.Format("{0} {1} ||{2}", DateTime.Now.ToString(), "JalvoLio", sb.ToString()));
+                                        m_streamWriter.Flush();
+                                    }
                                 }
-                                catch (IOException IOEx)
+                                catch (Exception IOEx)
                                 {
                                     EventLogger.LogEvent("securitylog file write failed with message: " + IOEx.Message, System.Diagnostics.EventLogEntryType.Warning);
                                 }
@@ -309,11 +311,14 @@ namespace Syretec
                                 byte[] syslogData = Encoding.UTF8.GetBytes(syslogI);
 
                                 syslogSocket.Send(syslogData, syslogData.Length, Class.Syslogip, 514);
-                                syslogSocket.Close();
                             }
                             catch (SocketException SocketEx)
                             {
                                 EventLogger.LogEvent("syslog send failed with message: " + SocketEx.Message, System.Diagnostics.EventLogEntryType.Warning);
+                            }
+                            finally
+                            {
+                                syslogSocket.Close();
                             }
                         }
 
@@ -326,15 +331,15 @@ namespace Syretec
                                 path += DateTime.Now.ToString("yyyyMMdd");
                                 path += ".log";
 
-                                FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
-                                StreamWriter m_streamWriter = new StreamWriter(fs);
-                                m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-                                m_streamWriter.WriteLine(string.Format("{0} {1} ||{2}", DateTime.Now.ToString(), "JalvoLio", sb.ToString()));
-                                m_streamWriter.Flush();
-                                m_streamWriter.Close();
-                                fs.Close();
+                                using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
+                                using (StreamWriter m_streamWriter = new StreamWriter(fs))
+                                {
+                                    m_streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                                    m_streamWriter.WriteLine(string.Format("{0} {1} ||{2}", DateTime.Now.ToString(), "JalvoLio", sb.ToString()));
+                                    m_streamWriter.Flush();
+                                }
                             }
-                            catch (IOException IOEx)
+                            catch (Exception IOEx)
                             {
                                 EventLogger.LogEvent("file write failed with message: " + IOEx.Message, System.Diagnostics.EventLogEntryType.Warning);
                             }
@@ -385,8 +390,8 @@ namespace Syretec
         }
 
         /// <summary>
-        /// Opens its own reader and walks every entry past SecurityLastCount. It queues only the
-        /// first matching logon, and at the end it marks all entries as seen.
+        /// Opens its own reader and walks every entry past SecurityLastCount. It queues every
+        /// matching logon, and at the end it marks all entries as seen.
         /// </summary>
         private void eventLog1_EntryWritten(object sender, EntryWrittenEventArgs e)
         {
@@ -395,6 +400,7 @@ namespace Syretec
 
             EventLog aLog = new EventLog(Logname);
 
+            Class.SecurityLastCount = StillSeen(aLog, Class.SecurityLastCount, ref Class.SecurityFirstIndex);
             if (aLog.Entries.Count > Class.SecurityLastCount)
             {
                 for (int i = Class.SecurityLastCount; aLog.Entries.Count > i; i++)
@@ -413,7 +419,6 @@ namespace Syretec
                         {
                             PacketQueue.Add(e1);
                         }
-                        break;
                     }
                     else if (aLog.Entries[i].InstanceId == 4625 && Class.b_LoginFail == true)
                     {
@@ -427,12 +432,9 @@ namespace Syretec
                         {
                             PacketQueue.Add(e2);
                         }
-                        break;
                     }
                 }
 
-                // Set to the current count, so any other matching entries in this batch are
-                // skipped.
                 Class.SecurityLastCount = aLog.Entries.Count;
             }
             aLog.Close();
@@ -444,9 +446,10 @@ namespace Syretec
 
             EventLog aLog = new EventLog(Logname);
 
-            // Indexes assume the log only grows. After the log is cleared or wraps, the count
-            // falls below SystemLastCount and nothing is reported until it passes that value
-            // again.
+            // A full log drops its oldest entries, and StillSeen moves the count back by as many.
+            // After the log is cleared, the count falls below SystemLastCount and nothing is
+            // reported until it passes that value again.
+            Class.SystemLastCount = StillSeen(aLog, Class.SystemLastCount, ref Class.SystemFirstIndex);
             if (aLog.Entries.Count > Class.SystemLastCount)
             {
                 for (int i = Class.SystemLastCount; aLog.Entries.Count > i; i++)
@@ -485,6 +488,7 @@ namespace Syretec
 
             EventLog aLog = new EventLog(Logname);
 
+            Class.ApplicationLastCount = StillSeen(aLog, Class.ApplicationLastCount, ref Class.ApplicationFirstIndex);
             if (aLog.Entries.Count > Class.ApplicationLastCount)
             {
                 for (int i = Class.ApplicationLastCount; aLog.Entries.Count > i; i++)
@@ -513,6 +517,24 @@ namespace Syretec
             }
             aLog.Close();
         }
+        /// <summary>
+        /// A full log overwrites its oldest entries and keeps its count, so the entries already
+        /// seen move down by as many as were dropped from the front. Gives how many of the
+        /// LastCount entries seen are still in the log, and keeps the record number of the first
+        /// entry in FirstIndex for the next call; the first call only records it.
+        /// </summary>
+        private static int StillSeen(EventLog aLog, int LastCount, ref int FirstIndex)
+        {
+            if (aLog.Entries.Count > 0)
+            {
+                int first = aLog.Entries[0].Index;
+                if (FirstIndex != 0 && first > FirstIndex)
+                    LastCount = Math.Max(0, LastCount - (first - FirstIndex));
+                FirstIndex = first;
+            }
+            return LastCount;
+        }
+
         /// <summary>
         /// Reading Status throws when no service with this name exists, and that exception serves
         /// as the existence test.
@@ -731,8 +753,6 @@ namespace Syretec
                                 {
                                     EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
                                 }
-                                // In service mode this warning is written to the event log twice.
-                                EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
                                 return;
                             }
                         }
@@ -751,7 +771,8 @@ namespace Syretec
                     if (Class.ApplicationLastCount == 0)
                     {
                         EventLog aLog = new EventLog("Application", Environment.MachineName);
-                        Class.ApplicationLastCount = aLog.Entries.Count;
+                        Class.ApplicationLastCount = StillSeen(aLog, aLog.Entries.Count, ref Class.ApplicationFirstIndex);
+                        aLog.Close();
 
 
                     }
@@ -759,13 +780,15 @@ namespace Syretec
                     if (Class.SystemLastCount == 0)
                     {
                         EventLog aLog = new EventLog("System", Environment.MachineName);
-                        Class.SystemLastCount = aLog.Entries.Count;
+                        Class.SystemLastCount = StillSeen(aLog, aLog.Entries.Count, ref Class.SystemFirstIndex);
+                        aLog.Close();
                     }
 
                     if (Class.SecurityLastCount == 0)
                     {
                         EventLog aLog = new EventLog("Security", Environment.MachineName);
-                        Class.SecurityLastCount = aLog.Entries.Count;
+                        Class.SecurityLastCount = StillSeen(aLog, aLog.Entries.Count, ref Class.SecurityFirstIndex);
+                        aLog.Close();
                     }
 
                     // Must come after the flags are read. This call attaches the watchers chosen
@@ -864,8 +887,7 @@ namespace Syretec
                 }
                 else
                 {
-                    // The text "{0}" is printed as it stands, because no formatting is applied.
-                    EventLogger.LogEvent("SYRETEC Event Error: {0}" + ex.Message, EventLogEntryType.Warning);
+                    EventLogger.LogEvent("SYRETEC Event Error: " + ex.Message, EventLogEntryType.Warning);
                 }
             }
         }

@@ -166,11 +166,14 @@ namespace Syretec
                 string msgString = "<" + priority + "> " + user + " --> " + log;
                 byte[] msg = Encoding.UTF8.GetBytes(msgString);
                 udpClient.Send(msg, msg.Length, Class.SYSLOGIP, 514);
-                udpClient.Close();
             }
             catch (SocketException se)
             {
                 EventLogger.LogEvent("syslog send failed with message: " + se.Message, EventLogEntryType.Warning);
+            }
+            finally
+            {
+                udpClient.Close();
             }
         }
 
@@ -196,14 +199,14 @@ namespace Syretec
 
                 // OpenOrCreate followed by a seek to the end acts as an append; without the seek,
                 // new text would overwrite the start of an existing file.
-                FileStream fileStream = new FileStream(Class.sLogfilename, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter streamWriter = new StreamWriter(fileStream);
-                streamWriter.BaseStream.Seek(0, SeekOrigin.End);
-                streamWriter.WriteLine(String.Format("{0} {1} ||{2}", DateTime.Now.ToString(), "SYRETECFile", stringBuilder.ToString()));
-                streamWriter.Close();
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(Class.sLogfilename, FileMode.OpenOrCreate, FileAccess.Write))
+                using (StreamWriter streamWriter = new StreamWriter(fileStream))
+                {
+                    streamWriter.BaseStream.Seek(0, SeekOrigin.End);
+                    streamWriter.WriteLine(String.Format("{0} {1} ||{2}", DateTime.Now.ToString(), "SYRETECFile", stringBuilder.ToString()));
+                }
             }
-            catch (IOException se)
+            catch (Exception se)
             {
                 EventLogger.LogEvent("file write failed with message: " + se.Message, EventLogEntryType.Warning);
             }
@@ -234,13 +237,15 @@ namespace Syretec
 
         /// <summary>
         /// Each path gets the same filter, subdirectory and event settings. If any path is invalid,
-        /// the watchers created so far stay on, the worker thread never starts, and queued events
-        /// are never sent.
+        /// the watchers created so far stay on and the worker thread, started first, sends what
+        /// they queue.
         /// </summary>
         protected override void OnStart(string[] args)
         {
             try
             {
+                workThread = new Thread(BackgroundThread);
+                workThread.Start();
                 String Filepath = Class.Filepath;
                 String[] _filepath;
                 _filepath = Filepath.Split(',');
@@ -273,8 +278,6 @@ namespace Syretec
                     fileSystemWatcher.EnableRaisingEvents = true;
                     i++;
                 }
-                workThread = new Thread(BackgroundThread);
-                workThread.Start();
             }
             catch (Exception ex)
             {
@@ -309,7 +312,8 @@ namespace Syretec
         /// <summary>
         /// Trust-list matches are skipped. With several file types, a path is queued once if it
         /// contains any of them as a substring; otherwise every file the watcher filter passes is
-        /// queued. The owner is read at event time, so a file already gone throws.
+        /// queued. The owner is read at event time; a file already gone, or whose owner can't be
+        /// read, gives a warning instead.
         /// </summary>
         private void fileSystemWatcher_Created(object sender, FileSystemEventArgs e)
         {
@@ -347,7 +351,7 @@ namespace Syretec
                                     FileQueue.Add(capturedata);
                                 }
                             }
-                            catch (IOException ex)
+                            catch (Exception ex)
                             {
                                 EventLogger.LogEvent("file filter failed with message: " + ex.Message, EventLogEntryType.Warning);
                             }
@@ -370,7 +374,7 @@ namespace Syretec
                             FileQueue.Add(capturedata);
                         }
                     }
-                    catch (IOException ex)
+                    catch (Exception ex)
                     {
                         EventLogger.LogEvent("file monitor failed with message: " + ex.Message, EventLogEntryType.Warning);
                     }
@@ -380,8 +384,8 @@ namespace Syretec
 
         /// <summary>
         /// No file-type check is made here beyond the watcher's own filter. The owner lookup runs
-        /// after the file has been deleted, so for most deletes it throws; only IOException is
-        /// caught.
+        /// after the file has been deleted, so for most deletes it fails and the owner is
+        /// reported as Unknown.
         /// </summary>
         private void fileSystemWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
@@ -405,7 +409,14 @@ namespace Syretec
                 try
                 {
                     Capturedata capturedata;
-                    capturedata.user = File.GetAccessControl(e.FullPath).GetOwner(typeof(NTAccount)).ToString();
+                    try
+                    {
+                        capturedata.user = File.GetAccessControl(e.FullPath).GetOwner(typeof(NTAccount)).ToString();
+                    }
+                    catch (Exception)
+                    {
+                        capturedata.user = "Unknown";
+                    }
                     capturedata.type = 207;
                     capturedata.message = e.FullPath;
                     lock (QueueLock)
@@ -698,7 +709,6 @@ namespace Syretec
                                 EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
                             }
 
-                            EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
                             return;
                         }
 
@@ -796,7 +806,7 @@ namespace Syretec
                 }
                 else
                 {
-                    EventLogger.LogEvent("SYRETEC Event Error: {0}" + ex.Message, EventLogEntryType.Warning);
+                    EventLogger.LogEvent("SYRETEC Event Error: " + ex.Message, EventLogEntryType.Warning);
                 }
             }
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -5,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Threading;
 using ProtocolType = PacketDotNet.ProtocolType;
 using PacketDotNet;
 using SharpPcap;
@@ -25,10 +27,10 @@ namespace Syretec.Tests
         }
 
         /// <summary>
-        /// Sends one Ethernet frame on lo. Its destination MAC is not lo's own 000000000000, so the
-        /// service's "not ether dst" filter lets it through.
+        /// Sends one Ethernet frame on lo, or on the device given. Its destination MAC is not lo's
+        /// own 000000000000, so the service's "not ether dst" filter lets it through.
         /// </summary>
-        static void Send(ProtocolType protocol, int sourcePort, string destination, int destinationPort)
+        static void Send(ProtocolType protocol, int sourcePort, string destination, int destinationPort, ILiveDevice device = null)
         {
             var ip = new IPv4Packet(IPAddress.Parse("127.0.0.5"), IPAddress.Parse(destination)) { Protocol = protocol };
             ip.PayloadPacket = protocol == ProtocolType.Tcp
@@ -36,7 +38,7 @@ namespace Syretec.Tests
                 : new UdpPacket((ushort)sourcePort, (ushort)destinationPort);
             var frame = new EthernetPacket(PhysicalAddress.Parse("02-00-00-00-00-01"), PhysicalAddress.Parse("02-00-00-00-00-02"), EthernetType.IPv4) { PayloadPacket = ip };
             ip.UpdateCalculatedValues();
-            var device = devices[lo];
+            device = device ?? devices[lo];
             device.Open();
             device.SendPacket(frame);
             device.Close();
@@ -46,12 +48,12 @@ namespace Syretec.Tests
         /// Capture starts some time after the process: frames go to two owned addresses by turns
         /// until the first of them is reported.
         /// </summary>
-        static void WaitForCapture(Service service)
+        static void WaitForCapture(Service service, ILiveDevice device = null)
         {
             Assert.True(Host.WaitFor(() =>
             {
-                Send(ProtocolType.Udp, 40100, "127.0.0.1", 514);
-                Send(ProtocolType.Udp, 40100, "127.0.0.2", 6000);
+                Send(ProtocolType.Udp, 40100, "127.0.0.1", 514, device);
+                Send(ProtocolType.Udp, 40100, "127.0.0.2", 6000, device);
                 return Host.WaitFor(() => service.Syslog().Any(m => m.EndsWith(">> 127.0.0.1:514 [1]")), 1);
             }, 40));
         }
@@ -83,6 +85,50 @@ namespace Syretec.Tests
                 Assert.Contains(tcp, service.Syslog());
                 Assert.Contains("SYRETECFile ||" + tcp, service.Log());
                 Assert.Contains("SYRETECFile ||" + udp, service.Log());
+            }
+            // The run still pending when the service stops is sent by OnStop.
+            Assert.Contains("<214> Unknown --> 127.0.0.5:40002 >> 127.0.0.9:9 [1]", Host.Syslog());
+        }
+
+        [Fact]
+        public void ReportsEachRunOnceWhenTheLogFileCannotBeWritten()
+        {
+            using (var service = new Service("SYRETECNetwork", "Network", Ini(lo.ToString(), "", "", "", "false")))
+            {
+                // A folder that holds the Log file's name: writing the Log file is refused.
+                Directory.CreateDirectory(Path.Combine(service.Folder, "Log", "Network_" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+                WaitForCapture(service);
+                Send(ProtocolType.Tcp, 40000, "127.0.0.7", 80);
+                Send(ProtocolType.Tcp, 40002, "127.0.0.9", 9);
+                Send(ProtocolType.Udp, 40001, "127.0.0.1", 514);
+
+                Assert.True(Host.WaitFor(() => service.Syslog().Contains("<214> Unknown --> 127.0.0.5:40002 >> 127.0.0.9:9 [1]")));
+                Assert.Single(service.Syslog(), m => m.Contains("127.0.0.7"));
+            }
+        }
+
+        [Fact]
+        public void StartsCapturingWhenTheDeviceComesUpOnALaterTry()
+        {
+            Process.Start("ip", "link add syretec0 type veth peer name syretec1").WaitForExit();
+            try
+            {
+                // The list as the service sees it while syretec0 is down.
+                var list = CaptureDeviceList.New().ToList();
+                using (var service = new Service("SYRETECNetwork", "Network", Ini(list.FindIndex(d => d.Name == "syretec0").ToString(), "", "", "", "false")))
+                {
+                    // The first tries, which begin once Main has made the Log folder, find it down.
+                    Assert.True(Host.WaitFor(() => Directory.Exists(Path.Combine(service.Folder, "Log"))));
+                    Thread.Sleep(1500);
+                    Process.Start("ip", "link set syretec1 up").WaitForExit();
+                    Process.Start("ip", "link set syretec0 up").WaitForExit();
+                    WaitForCapture(service, list.Find(d => d.Name == "syretec1"));
+                    Assert.All(service.Syslog(), m => Assert.EndsWith(" [1]", m));
+                }
+            }
+            finally
+            {
+                Process.Start("ip", "link del syretec0").WaitForExit();
             }
         }
 

@@ -81,25 +81,26 @@ namespace Syretec
         /// </summary>
         private static void lastpacketSend(object sender, System.EventArgs e)
         {
-            // An empty lastdstIP means there is no pending summary, so nothing is sent.
-            if (!String.IsNullOrEmpty(lastdstIP))
+            // The worker thread reads and changes the same fields, so the whole flush holds Lock.
+            lock (Lock)
             {
-                if(Class.b_SYSLOG)
+                // An empty lastdstIP means there is no pending summary, so nothing is sent.
+                if (!String.IsNullOrEmpty(lastdstIP))
                 {
-                    SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
-                }
-                if (Class.b_FILE)
-                {
-                    FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
-                }
-                if (Environment.UserInteractive)
-                {
-                    ConsoleSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
-                }
-                // Resetting under Lock and setting sameipcount back to 1 matches the state the
-                // worker thread sets when it starts a new run.
-                lock (Lock)
-                {
+                    if(Class.b_SYSLOG)
+                    {
+                        SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                    }
+                    if (Class.b_FILE)
+                    {
+                        FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                    }
+                    if (Environment.UserInteractive)
+                    {
+                        ConsoleSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                    }
+                    // Setting sameipcount back to 1 matches the state the worker thread sets when it
+                    // starts a new run.
                     lastProcess = null;
                     lastProtocol = null;
                     lastdstIP = null;
@@ -233,9 +234,9 @@ namespace Syretec
         }
 
         /// <summary>
-        /// Runs "netstat -a -n -o" and takes the owning PID from the first row that contains
-        /// "ip:port". Returns "Unknown" when no row matches, and null if netstat or the lookup
-        /// throws.
+        /// Runs "netstat -a -n -o" and takes the owning PID from the first row that holds
+        /// "ip:port" as one of its addresses. Returns "Unknown" when no row matches, and null if
+        /// netstat or the lookup throws.
         /// </summary>
         private static string Processname(string ip, int dstport)
         {
@@ -264,7 +265,7 @@ namespace Syretec
 
                     foreach (string row in rows)
                     {
-                        if (row.Contains(ip))
+                        if (row.Contains(" " + ip + " "))
                         {
                             string[] tokens = Regex.Split(row, "\\s+");
                             if (tokens.Length > 4 & (tokens[1].Equals("UDP") || tokens[1].Equals("TCP")))
@@ -342,38 +343,39 @@ namespace Syretec
                         }
                         if (!skip)
                         {
-                            // Consecutive entries to the same destination IP are merged into one
-                            // summary line; only the first entry's process, ports and protocol are
-                            // kept, and later ones just raise the count.
-                            if (lastdstIP == capturedata.dstip)
+                            // The summary fields are also read and reset by the timer callback on
+                            // another thread, so they are compared, counted, sent and replaced
+                            // under Lock.
+                            lock (Lock)
                             {
-                                sameipcount = sameipcount + 1;
-                            }
-                            else
-                            {
-                                // A new destination flushes the summary of the previous run before
-                                // it is replaced, so each run is reported once, with its final
-                                // count.
-                                if (!String.IsNullOrEmpty(lastdstIP))
+                                // Consecutive entries to the same destination IP are merged into
+                                // one summary line; only the first entry's process, ports and
+                                // protocol are kept, and later ones just raise the count.
+                                if (lastdstIP == capturedata.dstip)
                                 {
-                                    if (Class.b_SYSLOG)
-                                    {
-                                        SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
-                                    }
-                                    if (Class.b_FILE)
-                                    {
-                                        FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
-                                    }
-                                    if (Environment.UserInteractive)
-                                    {
-                                        ConsoleSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
-                                    }
+                                    sameipcount = sameipcount + 1;
                                 }
-
-                                // The summary fields are also read and reset by the timer callback
-                                // on another thread, so they are replaced together under Lock.
-                                lock (Lock)
+                                else
                                 {
+                                    // A new destination flushes the summary of the previous run
+                                    // before it is replaced, so each run is reported once, with
+                                    // its final count.
+                                    if (!String.IsNullOrEmpty(lastdstIP))
+                                    {
+                                        if (Class.b_SYSLOG)
+                                        {
+                                            SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                                        }
+                                        if (Class.b_FILE)
+                                        {
+                                            FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                                        }
+                                        if (Environment.UserInteractive)
+                                        {
+                                            ConsoleSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
+                                        }
+                                    }
+
                                     lastdstIP = capturedata.dstip;
                                     lastsrcIP = capturedata.srcip;
                                     lastProtocol = capturedata.protocol;
@@ -417,11 +419,14 @@ namespace Syretec
                 string outMsg = builder.ToString();
                 Byte[] sendBytes = Encoding.UTF8.GetBytes(outMsg);
                 syslogClient.Send(sendBytes, sendBytes.Length, Class.SYSLOGIP, 514);
-                syslogClient.Close();
             }
             catch (SocketException e)
             {
                 EventLogger.LogEvent("syslog send failed with message: " + e.Message, EventLogEntryType.Warning);
+            }
+            finally
+            {
+                syslogClient.Close();
             }
         }
 
@@ -480,14 +485,14 @@ namespace Syretec
                 filepath = filepath + ".log";
                 // OpenOrCreate with a seek to the end appends to the file rather than overwriting
                 // it.
-                FileStream fs = new FileStream(filepath, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter sw = new StreamWriter(fs);
-                sw.BaseStream.Seek(0, SeekOrigin.End);
-                sw.WriteLine("{0} {1} ||{2}", DateTime.Now.ToString(), "SYRETECFile", builder.ToString());
-                sw.Close();
-                fs.Close();
+                using (FileStream fs = new FileStream(filepath, FileMode.OpenOrCreate, FileAccess.Write))
+                using (StreamWriter sw = new StreamWriter(fs))
+                {
+                    sw.BaseStream.Seek(0, SeekOrigin.End);
+                    sw.WriteLine("{0} {1} ||{2}", DateTime.Now.ToString(), "SYRETECFile", builder.ToString());
+                }
             }
-            catch (SocketException e)
+            catch (Exception e)
             {
                 EventLogger.LogEvent("filesend failed with message: " + e.Message, EventLogEntryType.Warning);
             }
@@ -516,25 +521,30 @@ namespace Syretec
             try
             {
                 device = CaptureDeviceList.Instance[Class.intDevice];
-                device.OnPacketArrival += new PacketArrivalEventHandler(device_OnPacketArrival);
                 int readTimeoutMilliseconds = 1000;
                 device.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
                 // Frames addressed to this adapter's own MAC are excluded, so the capture only
                 // sees traffic that is not destined to this machine's adapter.
                 Class.filter_temp = Class.filter_temp + " and not ether dst " + device.MacAddress;
                 device.Filter = Class.filter_temp;
+                // Added after every other step has worked, so a failed attempt leaves no handler
+                // behind for the next attempt to add again.
+                device.OnPacketArrival += new PacketArrivalEventHandler(device_OnPacketArrival);
                 device.StartCapture();
                 return true;
             }
             catch (Exception)
             {
+                // Closed again, so that the next attempt opens the device anew.
+                if (device != null)
+                    device.Close();
                 return false;
             }
         }
 
         /// <summary>
         /// Tries to start the device up to 10 times, 500 ms apart. The queue is created before the
-        /// worker thread and timer start because both dereference PacketQueue.
+        /// capture, the worker thread and timer start because all of them dereference PacketQueue.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -542,13 +552,13 @@ namespace Syretec
             bool check_device = false;
             try
             {
+                PacketQueue = new List<Capturedata>();
                 for (; count != 10; count++)
                 {
                     check_device = Devicestart();
                     Thread.Sleep(500);
                     if (check_device == true)
                     {
-                        PacketQueue = new List<Capturedata>();
                         workThread = new Thread(new ThreadStart(BackgroundThread));
                         workThread.Start();
                         lastpacketTimer = new System.Timers.Timer(60000);
@@ -575,7 +585,7 @@ namespace Syretec
 
         /// <summary>
         /// Stops capture first so no new packets arrive, then waits for the worker thread to empty
-        /// the queue before signalling it to stop and joining it.
+        /// the queue before signalling it to stop and joining it, and sends the pending summary.
         /// </summary>
         protected override void OnStop()
         {
@@ -595,6 +605,7 @@ namespace Syretec
                 }
                 BackgroundThreadStop = true;
                 workThread.Join();
+                lastpacketSend(null, EventArgs.Empty);
             }
         }
 
@@ -826,7 +837,6 @@ namespace Syretec
                                 {
                                     EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
                                 }
-                                EventLogger.LogEvent("syslog ip empty. you must check syretec.ini file.", EventLogEntryType.Warning);
                                 return;
                             }
                         }
@@ -1256,7 +1266,7 @@ namespace Syretec
                 }
                 else
                 {
-                    EventLogger.LogEvent("SYRETEC Event Error: {0}" + e.Message, EventLogEntryType.Warning);
+                    EventLogger.LogEvent("SYRETEC Event Error: " + e.Message, EventLogEntryType.Warning);
                 }
             }
         }

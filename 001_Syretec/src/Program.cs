@@ -447,8 +447,8 @@ namespace Syretec
             EventLog aLog = new EventLog(Logname);
 
             // A full log drops its oldest entries, and StillSeen moves the count back by as many.
-            // After the log is cleared, the count falls below SystemLastCount and nothing is
-            // reported until it passes that value again.
+            // When a cleared log starts its record numbers again, the count falls below
+            // SystemLastCount and nothing is reported until it passes that value again.
             Class.SystemLastCount = StillSeen(aLog, Class.SystemLastCount, ref Class.SystemFirstIndex);
             if (aLog.Entries.Count > Class.SystemLastCount)
             {

@@ -53,7 +53,7 @@ namespace Syretec
         {
             ServiceName = "JalvoLio";
 
-            if (Class.b_LoginSuccess || Class.b_LoginFail)
+            if (Settings.b_LoginSuccess || Settings.b_LoginFail)
             {
                 EventLog eventLog1 = new EventLog();
                 ((System.ComponentModel.ISupportInitialize)(eventLog1)).BeginInit();
@@ -65,7 +65,7 @@ namespace Syretec
                 ((System.ComponentModel.ISupportInitialize)(eventLog1)).EndInit();
             }
 
-            if(Class.b_Systemmonitoring)
+            if(Settings.b_Systemmonitoring)
             {
                 EventLog eventLog2 = new EventLog();
                 ((System.ComponentModel.ISupportInitialize)(eventLog2)).BeginInit();
@@ -78,7 +78,7 @@ namespace Syretec
                 ((System.ComponentModel.ISupportInitialize)(eventLog2)).EndInit();
             }
 
-            if (Class.b_Applicationmonitoring)
+            if (Settings.b_Applicationmonitoring)
             {
                 EventLog eventLog3 = new EventLog();
                 ((System.ComponentModel.ISupportInitialize)(eventLog3)).BeginInit();
@@ -145,10 +145,10 @@ namespace Syretec
                         string AccountName = null;
                         string SourceAddress = null;
 
-                        if (Class.adminaccount == false)
+                        if (Settings.adminaccount == false)
                         {
                             // An ordinal, case-sensitive substring match on the whole message.
-                            eventLogData = WriteData.message.Contains(Class.Text);
+                            eventLogData = WriteData.message.Contains(Settings.Text);
                         }
                         else
                         {
@@ -224,7 +224,7 @@ namespace Syretec
                             sb.Append(" --> ");
                             sb.Append(AccountName);
 
-                            if (Class.b_Syslog)
+                            if (Settings.b_Syslog)
                             {
                                 // syslog
                                 UdpClient syslogSocket = new UdpClient();
@@ -232,7 +232,7 @@ namespace Syretec
                                 {
                                     byte[] syslogData = Encoding.UTF8.GetBytes(sb.ToString());
                                     // Standard syslog UDP port.
-                                    syslogSocket.Send(syslogData, syslogData.Length, Class.Syslogip, 514);
+                                    syslogSocket.Send(syslogData, syslogData.Length, Settings.Syslogip, 514);
                                 }
                                 catch (SocketException SocketEx)
                                 {
@@ -244,7 +244,7 @@ namespace Syretec
                                 }
                             }
 
-                            if (Class.b_Filelog)
+                            if (Settings.b_Filelog)
                             {
                                 try
                                 {
@@ -297,7 +297,7 @@ namespace Syretec
                         // level prefix is added only for syslog.
                         sb.Append(": " + WriteData.message.ToString());
 
-                        if (Class.b_Syslog)
+                        if (Settings.b_Syslog)
                         {
                             // syslog
                             UdpClient syslogSocket = new UdpClient();
@@ -310,7 +310,7 @@ namespace Syretec
 
                                 byte[] syslogData = Encoding.UTF8.GetBytes(syslogI);
 
-                                syslogSocket.Send(syslogData, syslogData.Length, Class.Syslogip, 514);
+                                syslogSocket.Send(syslogData, syslogData.Length, Settings.Syslogip, 514);
                             }
                             catch (SocketException SocketEx)
                             {
@@ -322,7 +322,7 @@ namespace Syretec
                             }
                         }
 
-                        if (Class.b_Filelog)
+                        if (Settings.b_Filelog)
                         {
                             try
                             {
@@ -400,14 +400,14 @@ namespace Syretec
 
             EventLog aLog = new EventLog(Logname);
 
-            Class.SecurityLastCount = StillSeen(aLog, Class.SecurityLastCount, ref Class.SecurityFirstIndex);
-            if (aLog.Entries.Count > Class.SecurityLastCount)
+            Settings.SecurityLastCount = StillSeen(aLog, Settings.SecurityLastCount, ref Settings.SecurityFirstIndex);
+            if (aLog.Entries.Count > Settings.SecurityLastCount)
             {
-                for (int i = Class.SecurityLastCount; aLog.Entries.Count > i; i++)
+                for (int i = Settings.SecurityLastCount; aLog.Entries.Count > i; i++)
                 {
                     // 4624 is a successful logon. Only logons whose message names the winlogon
                     // process are reported.
-                    if (aLog.Entries[i].InstanceId == 4624 && Class.b_LoginSuccess == true && aLog.Entries[i].Message.Contains("Windows\\System32\\winlogon"))
+                    if (aLog.Entries[i].InstanceId == 4624 && Settings.b_LoginSuccess == true && aLog.Entries[i].Message.Contains("Windows\\System32\\winlogon"))
                     {
                         Capturedata e1 = new Capturedata();
 
@@ -420,7 +420,7 @@ namespace Syretec
                             PacketQueue.Add(e1);
                         }
                     }
-                    else if (aLog.Entries[i].InstanceId == 4625 && Class.b_LoginFail == true)
+                    else if (aLog.Entries[i].InstanceId == 4625 && Settings.b_LoginFail == true)
                     {
                         Capturedata e2 = new Capturedata();
 
@@ -435,7 +435,7 @@ namespace Syretec
                     }
                 }
 
-                Class.SecurityLastCount = aLog.Entries.Count;
+                Settings.SecurityLastCount = aLog.Entries.Count;
             }
             aLog.Close();
         }
@@ -449,10 +449,10 @@ namespace Syretec
             // A full log drops its oldest entries, and StillSeen moves the count back by as many.
             // When a cleared log starts its record numbers again, the count falls below
             // SystemLastCount and nothing is reported until it passes that value again.
-            Class.SystemLastCount = StillSeen(aLog, Class.SystemLastCount, ref Class.SystemFirstIndex);
-            if (aLog.Entries.Count > Class.SystemLastCount)
+            Settings.SystemLastCount = StillSeen(aLog, Settings.SystemLastCount, ref Settings.SystemFirstIndex);
+            if (aLog.Entries.Count > Settings.SystemLastCount)
             {
-                for (int i = Class.SystemLastCount; aLog.Entries.Count > i; i++)
+                for (int i = Settings.SystemLastCount; aLog.Entries.Count > i; i++)
                 {
                     // Warnings, errors and audit types are reported. Only the first line of the
                     // message is sent.
@@ -477,7 +477,7 @@ namespace Syretec
 
                     // Advanced once per entry, including skipped ones, so it always ends equal to
                     // the count read in the loop.
-                    Class.SystemLastCount = Class.SystemLastCount + 1;
+                    Settings.SystemLastCount = Settings.SystemLastCount + 1;
                 }
             }
             aLog.Close();
@@ -488,10 +488,10 @@ namespace Syretec
 
             EventLog aLog = new EventLog(Logname);
 
-            Class.ApplicationLastCount = StillSeen(aLog, Class.ApplicationLastCount, ref Class.ApplicationFirstIndex);
-            if (aLog.Entries.Count > Class.ApplicationLastCount)
+            Settings.ApplicationLastCount = StillSeen(aLog, Settings.ApplicationLastCount, ref Settings.ApplicationFirstIndex);
+            if (aLog.Entries.Count > Settings.ApplicationLastCount)
             {
-                for (int i = Class.ApplicationLastCount; aLog.Entries.Count > i; i++)
+                for (int i = Settings.ApplicationLastCount; aLog.Entries.Count > i; i++)
                 {
                     if (aLog.Entries[i].EntryType != EventLogEntryType.Information)
                     {
@@ -512,7 +512,7 @@ namespace Syretec
                             PacketQueue.Add(e1);
                         }
                     }
-                    Class.ApplicationLastCount = Class.ApplicationLastCount + 1;
+                    Settings.ApplicationLastCount = Settings.ApplicationLastCount + 1;
                 }
             }
             aLog.Close();
@@ -732,16 +732,16 @@ namespace Syretec
                     else
                     {
                         // Only the exact lowercase text "true" turns on an option.
-                        Class.b_Systemmonitoring = GetIniValue("Eventlog", "System") == "true";
-                        Class.b_Applicationmonitoring = GetIniValue("Eventlog", "Application") == "true";
-                        Class.b_Syslog = GetIniValue("General", "Syslog") == "true";
-                        Class.b_Filelog = GetIniValue("General", "File") == "true";
-                        Class.Syslogip = GetIniValue("General", "Syslog_IP");
+                        Settings.b_Systemmonitoring = GetIniValue("Eventlog", "System") == "true";
+                        Settings.b_Applicationmonitoring = GetIniValue("Eventlog", "Application") == "true";
+                        Settings.b_Syslog = GetIniValue("General", "Syslog") == "true";
+                        Settings.b_Filelog = GetIniValue("General", "File") == "true";
+                        Settings.Syslogip = GetIniValue("General", "Syslog_IP");
 
-                        if (Class.b_Syslog)
+                        if (Settings.b_Syslog)
                         {
-                            Class.Syslogip = GetIniValue("General", "Syslog_IP");
-                            if (string.IsNullOrEmpty(Class.Syslogip))
+                            Settings.Syslogip = GetIniValue("General", "Syslog_IP");
+                            if (string.IsNullOrEmpty(Settings.Syslogip))
                             {
                                 if (Environment.UserInteractive)
                                 {
@@ -757,37 +757,37 @@ namespace Syretec
                             }
                         }
 
-                        Class.b_LoginSuccess = GetIniValue("Eventlog", "Login_Success") == "true";
-                        Class.b_LoginFail = GetIniValue("Eventlog", "Login_Fail") == "true";
-                        Class.Text = GetIniValue("Eventlog", "Text");
-                        if (string.IsNullOrEmpty(Class.Text))
+                        Settings.b_LoginSuccess = GetIniValue("Eventlog", "Login_Success") == "true";
+                        Settings.b_LoginFail = GetIniValue("Eventlog", "Login_Fail") == "true";
+                        Settings.Text = GetIniValue("Eventlog", "Text");
+                        if (string.IsNullOrEmpty(Settings.Text))
                         {
-                            Class.adminaccount = true;
+                            Settings.adminaccount = true;
                         }
                     }
 
                     // Starting from the current count means entries written while the service was
                     // stopped are never reported.
-                    if (Class.ApplicationLastCount == 0)
+                    if (Settings.ApplicationLastCount == 0)
                     {
                         EventLog aLog = new EventLog("Application", Environment.MachineName);
-                        Class.ApplicationLastCount = StillSeen(aLog, aLog.Entries.Count, ref Class.ApplicationFirstIndex);
+                        Settings.ApplicationLastCount = StillSeen(aLog, aLog.Entries.Count, ref Settings.ApplicationFirstIndex);
                         aLog.Close();
 
 
                     }
 
-                    if (Class.SystemLastCount == 0)
+                    if (Settings.SystemLastCount == 0)
                     {
                         EventLog aLog = new EventLog("System", Environment.MachineName);
-                        Class.SystemLastCount = StillSeen(aLog, aLog.Entries.Count, ref Class.SystemFirstIndex);
+                        Settings.SystemLastCount = StillSeen(aLog, aLog.Entries.Count, ref Settings.SystemFirstIndex);
                         aLog.Close();
                     }
 
-                    if (Class.SecurityLastCount == 0)
+                    if (Settings.SecurityLastCount == 0)
                     {
                         EventLog aLog = new EventLog("Security", Environment.MachineName);
-                        Class.SecurityLastCount = StillSeen(aLog, aLog.Entries.Count, ref Class.SecurityFirstIndex);
+                        Settings.SecurityLastCount = StillSeen(aLog, aLog.Entries.Count, ref Settings.SecurityFirstIndex);
                         aLog.Close();
                     }
 
@@ -816,19 +816,19 @@ namespace Syretec
                             // behaves the same way.
                             servicesToRun.OnStart(args);
                             Console.WriteLine("Monitoring");
-                            Console.WriteLine("     System Event: {0}", Class.b_Systemmonitoring);
-                            Console.WriteLine("     Application Event: {0}", Class.b_Applicationmonitoring);
-                            Console.WriteLine("     Login Success: {0}", Class.b_LoginSuccess);
-                            Console.WriteLine("     Login Fail: {0}", Class.b_LoginFail);
+                            Console.WriteLine("     System Event: {0}", Settings.b_Systemmonitoring);
+                            Console.WriteLine("     Application Event: {0}", Settings.b_Applicationmonitoring);
+                            Console.WriteLine("     Login Success: {0}", Settings.b_LoginSuccess);
+                            Console.WriteLine("     Login Fail: {0}", Settings.b_LoginFail);
                             Console.WriteLine("");
                             Console.WriteLine("Logging");
-                            Console.WriteLine("     Syslog Send: {0}", Class.b_Syslog);
-                            Console.WriteLine("     Syslog IP: {0}", Class.Syslogip);
-                            Console.WriteLine("     File Write: {0}", Class.b_Filelog);
+                            Console.WriteLine("     Syslog Send: {0}", Settings.b_Syslog);
+                            Console.WriteLine("     Syslog IP: {0}", Settings.Syslogip);
+                            Console.WriteLine("     File Write: {0}", Settings.b_Filelog);
                             Console.WriteLine("     File log Path: {0}", path);
                             Console.WriteLine("");
                             Console.WriteLine("Filter");
-                            Console.WriteLine("     UserSet: {0}", Class.Text);
+                            Console.WriteLine("     UserSet: {0}", Settings.Text);
                             Console.WriteLine("");
                             Console.WriteLine("System running; press any key to stop");
                             Console.ReadKey(true);

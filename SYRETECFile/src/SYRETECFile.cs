@@ -117,11 +117,11 @@ namespace Syretec
                         // The type code doubles as the syslog priority string, so "206" becomes
                         // "<206>" on the wire.
                         case 206:
-                            if (Class.b_SYSLOG)
+                            if (Settings.b_SYSLOG)
                             {
                                 SyslogSend("206", capturedata.user, capturedata.message);
                             }
-                            if (Class.b_FILE)
+                            if (Settings.b_FILE)
                             {
                                 FileSend("Created", capturedata.user, capturedata.message);
                             }
@@ -134,11 +134,11 @@ namespace Syretec
                             break;
 
                         case 207:
-                            if (Class.b_SYSLOG)
+                            if (Settings.b_SYSLOG)
                             {
                                 SyslogSend("207", capturedata.user, capturedata.message);
                             }
-                            if (Class.b_FILE)
+                            if (Settings.b_FILE)
                             {
                                 FileSend("Deleted", capturedata.user, capturedata.message);
                             }
@@ -165,7 +165,7 @@ namespace Syretec
             {
                 string msgString = "<" + priority + "> " + user + " --> " + log;
                 byte[] msg = Encoding.UTF8.GetBytes(msgString);
-                udpClient.Send(msg, msg.Length, Class.SYSLOGIP, 514);
+                udpClient.Send(msg, msg.Length, Settings.SYSLOGIP, 514);
             }
             catch (SocketException se)
             {
@@ -192,14 +192,14 @@ namespace Syretec
                 stringBuilder.Append(user);
                 stringBuilder.Append(" --> " + log);
 
-                Class.sLogfilename = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                Class.sLogfilename += "\\Log\\File_";
-                Class.sLogfilename += (DateTime.Now.ToString("yyyyMMdd"));
-                Class.sLogfilename += ".log";
+                Settings.sLogfilename = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                Settings.sLogfilename += "\\Log\\File_";
+                Settings.sLogfilename += (DateTime.Now.ToString("yyyyMMdd"));
+                Settings.sLogfilename += ".log";
 
                 // OpenOrCreate followed by a seek to the end acts as an append; without the seek,
                 // new text would overwrite the start of an existing file.
-                using (FileStream fileStream = new FileStream(Class.sLogfilename, FileMode.OpenOrCreate, FileAccess.Write))
+                using (FileStream fileStream = new FileStream(Settings.sLogfilename, FileMode.OpenOrCreate, FileAccess.Write))
                 using (StreamWriter streamWriter = new StreamWriter(fileStream))
                 {
                     streamWriter.BaseStream.Seek(0, SeekOrigin.End);
@@ -246,7 +246,7 @@ namespace Syretec
             {
                 workThread = new Thread(BackgroundThread);
                 workThread.Start();
-                String Filepath = Class.Filepath;
+                String Filepath = Settings.Filepath;
                 String[] _filepath;
                 _filepath = Filepath.Split(',');
                 _watchers = new FileSystemWatcher[_filepath.Length];
@@ -256,18 +256,18 @@ namespace Syretec
                     FileSystemWatcher fileSystemWatcher;
                     fileSystemWatcher = new FileSystemWatcher();
                     fileSystemWatcher.Path = spath;
-                    fileSystemWatcher.IncludeSubdirectories = Class.b_Subdir;
+                    fileSystemWatcher.IncludeSubdirectories = Settings.b_Subdir;
                     // This holds only the single-pattern case; with several FileType values it
                     // stays empty, which the watcher treats as matching all files, and
                     // fileSystemWatcher_Created then filters by substring.
-                    fileSystemWatcher.Filter = Class.FileType;
+                    fileSystemWatcher.Filter = Settings.FileType;
 
-                    if (Class.b_Delete)
+                    if (Settings.b_Delete)
                     {
                         fileSystemWatcher.Deleted += new FileSystemEventHandler(fileSystemWatcher_Deleted);
                     }
 
-                    if (Class.b_Create)
+                    if (Settings.b_Create)
                     {
                         fileSystemWatcher.Created += new FileSystemEventHandler(fileSystemWatcher_Created);
                     }
@@ -320,11 +320,11 @@ namespace Syretec
             bool whitelisted = false;
             string path = e.FullPath.ToString().ToUpper();
 
-            if (Class.Whitelist.Count >= 1)
+            if (Settings.Whitelist.Count >= 1)
             {
-                for (int i = 0; i < Class.Whitelist.Count; i++)
+                for (int i = 0; i < Settings.Whitelist.Count; i++)
                 {
-                    if (path.Contains(Class.Whitelist[i]))
+                    if (path.Contains(Settings.Whitelist[i]))
                     {
                         whitelisted = true;
                         break;
@@ -334,11 +334,11 @@ namespace Syretec
 
             if (!whitelisted)
             {
-                if (Class.Filefilter.Count >= 1)
+                if (Settings.Filefilter.Count >= 1)
                 {
-                    for (int i = 0; i < Class.Filefilter.Count; i++)
+                    for (int i = 0; i < Settings.Filefilter.Count; i++)
                     {
-                        if (path.Contains(Class.Filefilter[i]))
+                        if (path.Contains(Settings.Filefilter[i]))
                         {
                             try
                             {
@@ -392,11 +392,11 @@ namespace Syretec
             bool whitelisted = false;
             string path = e.FullPath.ToUpper();
 
-            if (Class.Whitelist.Count >= 1)
+            if (Settings.Whitelist.Count >= 1)
             {
-                for (int i = 0; i < Class.Whitelist.Count; i++)
+                for (int i = 0; i < Settings.Whitelist.Count; i++)
                 {
-                    if (path.Contains(Class.Whitelist[i]))
+                    if (path.Contains(Settings.Whitelist[i]))
                     {
                         whitelisted = true;
                         break;
@@ -602,7 +602,7 @@ namespace Syretec
 
                     // The daily log folder is trusted so that writing the log never reports
                     // itself.
-                    Class.Whitelist.Add((localPath + "\\Log").ToUpper());
+                    Settings.Whitelist.Add((localPath + "\\Log").ToUpper());
 
                     // From here on localPath is the ini file path read by GetIniValue, no longer
                     // the directory.
@@ -627,7 +627,7 @@ namespace Syretec
 
                     String[] _whitelist;
 
-                    Class.Filepath = GetIniValue("File", "DirectoryPath");
+                    Settings.Filepath = GetIniValue("File", "DirectoryPath");
                     String Whitelist = GetIniValue("File", "Trust_List");
 
                     if (!String.IsNullOrEmpty(Whitelist))
@@ -644,7 +644,7 @@ namespace Syretec
                         foreach (String Sitem in _whitelist)
                         {
                             string temp = Sitem.ToUpper();
-                            Class.Whitelist.Add(temp);
+                            Settings.Whitelist.Add(temp);
                         }
                     }
 
@@ -667,36 +667,36 @@ namespace Syretec
                         // "*.txt"; two or more become substring filters, for example ".TXT,.DOC".
                         if (_filefilter.Count() <= 1)
                         {
-                            Class.FileType = _filefilter[0];
+                            Settings.FileType = _filefilter[0];
                         }
                         else
                         {
                             foreach (String Sitem in _filefilter)
                             {
                                 string temp = Sitem.ToUpper();
-                                Class.Filefilter.Add(temp);
+                                Settings.Filefilter.Add(temp);
                             }
                         }
                     }
                     else
                     {
-                        Class.FileType = "*.*";
+                        Settings.FileType = "*.*";
                     }
 
                     // Only the exact lowercase string "true" switches a flag on; "True" or "1"
                     // counts as false.
-                    Class.b_Subdir = GetIniValue("File", "Include_Subdirectory") == "true" ? true : false;
-                    Class.b_Create = GetIniValue("File", "Create") == "true" ? true : false;
-                    Class.b_Delete = GetIniValue("File", "Delete") == "true" ? true : false;
-                    Class.b_FILE = GetIniValue("General", "File") == "true" ? true : false;
-                    Class.b_SYSLOG = GetIniValue("General", "Syslog") == "true" ? true : false;
+                    Settings.b_Subdir = GetIniValue("File", "Include_Subdirectory") == "true" ? true : false;
+                    Settings.b_Create = GetIniValue("File", "Create") == "true" ? true : false;
+                    Settings.b_Delete = GetIniValue("File", "Delete") == "true" ? true : false;
+                    Settings.b_FILE = GetIniValue("General", "File") == "true" ? true : false;
+                    Settings.b_SYSLOG = GetIniValue("General", "Syslog") == "true" ? true : false;
 
-                    if (Class.b_SYSLOG)
+                    if (Settings.b_SYSLOG)
                     {
-                        Class.SYSLOGIP = GetIniValue("General", "Syslog_IP");
+                        Settings.SYSLOGIP = GetIniValue("General", "Syslog_IP");
                         // Syslog cannot run without a target, so startup stops here rather than
                         // sending to an empty host.
-                        if (String.IsNullOrEmpty(Class.SYSLOGIP))
+                        if (String.IsNullOrEmpty(Settings.SYSLOGIP))
                         {
                             if (Environment.UserInteractive)
                             {
@@ -733,19 +733,19 @@ namespace Syretec
                             // press ends monitoring.
                             service.OnStart(args);
                             Console.WriteLine("Monitoring");
-                            Console.WriteLine("     Directory: {0}", Class.Filepath);
+                            Console.WriteLine("     Directory: {0}", Settings.Filepath);
                             Console.WriteLine("     FileType: {0}", Filefilter);
                             Console.WriteLine("");
                             Console.WriteLine("Logging");
-                            Console.WriteLine("     Syslog Send: {0}", Class.b_SYSLOG.ToString());
-                            Console.WriteLine("     Syslog IP: {0}", Class.SYSLOGIP);
-                            Console.WriteLine("     File Write: {0}", Class.b_FILE.ToString());
+                            Console.WriteLine("     Syslog Send: {0}", Settings.b_SYSLOG.ToString());
+                            Console.WriteLine("     Syslog IP: {0}", Settings.SYSLOGIP);
+                            Console.WriteLine("     File Write: {0}", Settings.b_FILE.ToString());
                             Console.WriteLine("     File log Path: {0}", path);
                             Console.WriteLine("");
                             Console.WriteLine("Filter");
-                            Console.WriteLine("     Include Subdirectory: {0}", Class.b_Subdir);
-                            Console.WriteLine("     Create: {0}", Class.b_Create);
-                            Console.WriteLine("     Delete: {0}", Class.b_Delete);
+                            Console.WriteLine("     Include Subdirectory: {0}", Settings.b_Subdir);
+                            Console.WriteLine("     Create: {0}", Settings.b_Create);
+                            Console.WriteLine("     Delete: {0}", Settings.b_Delete);
                             Console.WriteLine("     Trust File: {0}", Whitelist);
                             Console.WriteLine("");
                             Console.WriteLine("System running; press any key to stop");

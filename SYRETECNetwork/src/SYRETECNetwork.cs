@@ -87,11 +87,11 @@ namespace Syretec
                 // An empty lastdstIP means there is no pending summary, so nothing is sent.
                 if (!String.IsNullOrEmpty(lastdstIP))
                 {
-                    if(Class.b_SYSLOG)
+                    if(Settings.b_SYSLOG)
                     {
                         SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
                     }
-                    if (Class.b_FILE)
+                    if (Settings.b_FILE)
                     {
                         FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
                     }
@@ -176,24 +176,24 @@ namespace Syretec
             switch (protocol)
             {
                 case "214":
-                    if (Class.Whitelist_SRCTCP_Start.Count >= 1)
+                    if (Settings.Whitelist_SRCTCP_Start.Count >= 1)
                     {
-                        for (i = 0; i < Class.Whitelist_SRCTCP_Start.Count; i++)
+                        for (i = 0; i < Settings.Whitelist_SRCTCP_Start.Count; i++)
                         {
                             // Start and End lists are parallel: index i of each holds the two ends
                             // of the same range, always added in pairs with the smaller end first.
-                            if (srcport >= Class.Whitelist_SRCTCP_Start[i] && srcport <= Class.Whitelist_SRCTCP_End[i])
+                            if (srcport >= Settings.Whitelist_SRCTCP_Start[i] && srcport <= Settings.Whitelist_SRCTCP_End[i])
                             {
                                 done = true;
                                 break;
                             }
                         }
                     }
-                    if (!done && Class.Whitelist_DSTTCP_Start.Count >= 1)
+                    if (!done && Settings.Whitelist_DSTTCP_Start.Count >= 1)
                     {
-                        for (i = 0; i < Class.Whitelist_DSTTCP_Start.Count; i++)
+                        for (i = 0; i < Settings.Whitelist_DSTTCP_Start.Count; i++)
                         {
-                            if (dstport >= Class.Whitelist_DSTTCP_Start[i] && dstport <= Class.Whitelist_DSTTCP_End[i])
+                            if (dstport >= Settings.Whitelist_DSTTCP_Start[i] && dstport <= Settings.Whitelist_DSTTCP_End[i])
                             {
                                 done = true;
                                 break;
@@ -202,22 +202,22 @@ namespace Syretec
                     }
                     break;
                 case "215":
-                    if (Class.Whitelist_SRCUDP_Start.Count >= 1)
+                    if (Settings.Whitelist_SRCUDP_Start.Count >= 1)
                     {
-                        for (i = 0; i < Class.Whitelist_SRCUDP_Start.Count; i++)
+                        for (i = 0; i < Settings.Whitelist_SRCUDP_Start.Count; i++)
                         {
-                            if (srcport >= Class.Whitelist_SRCUDP_Start[i] && srcport <= Class.Whitelist_SRCUDP_End[i])
+                            if (srcport >= Settings.Whitelist_SRCUDP_Start[i] && srcport <= Settings.Whitelist_SRCUDP_End[i])
                             {
                                 done = true;
                                 break;
                             }
                         }
                     }
-                    if (!done && Class.Whitelist_DSTUDP_Start.Count >= 1)
+                    if (!done && Settings.Whitelist_DSTUDP_Start.Count >= 1)
                     {
-                        for (i = 0; i < Class.Whitelist_DSTUDP_Start.Count; i++)
+                        for (i = 0; i < Settings.Whitelist_DSTUDP_Start.Count; i++)
                         {
-                            if (dstport >= Class.Whitelist_DSTUDP_Start[i] && dstport <= Class.Whitelist_DSTUDP_End[i])
+                            if (dstport >= Settings.Whitelist_DSTUDP_Start[i] && dstport <= Settings.Whitelist_DSTUDP_End[i])
                             {
                                 done = true;
                                 break;
@@ -337,7 +337,7 @@ namespace Syretec
 
                         // With Skip_System_Use set, connections whose process cannot be found in
                         // netstat are dropped as well as whitelisted ones.
-                        if (Process_name == "Unknown" && Class.b_System)
+                        if (Process_name == "Unknown" && Settings.b_System)
                         {
                             skip = true;
                         }
@@ -362,11 +362,11 @@ namespace Syretec
                                     // its final count.
                                     if (!String.IsNullOrEmpty(lastdstIP))
                                     {
-                                        if (Class.b_SYSLOG)
+                                        if (Settings.b_SYSLOG)
                                         {
                                             SyslogSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
                                         }
-                                        if (Class.b_FILE)
+                                        if (Settings.b_FILE)
                                         {
                                             FileSend(lastProcess, lastProtocol, lastdstIP, lastsrcIP, lastPort, sameipcount, lastsrcPort);
                                         }
@@ -418,7 +418,7 @@ namespace Syretec
             {
                 string outMsg = builder.ToString();
                 Byte[] sendBytes = Encoding.UTF8.GetBytes(outMsg);
-                syslogClient.Send(sendBytes, sendBytes.Length, Class.SYSLOGIP, 514);
+                syslogClient.Send(sendBytes, sendBytes.Length, Settings.SYSLOGIP, 514);
             }
             catch (SocketException e)
             {
@@ -520,13 +520,13 @@ namespace Syretec
         {
             try
             {
-                device = CaptureDeviceList.Instance[Class.intDevice];
+                device = CaptureDeviceList.Instance[Settings.intDevice];
                 int readTimeoutMilliseconds = 1000;
                 device.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
                 // Frames addressed to this adapter's own MAC are excluded, so the capture only
                 // sees traffic that is not destined to this machine's adapter.
-                Class.filter_temp = Class.filter_temp + " and not ether dst " + device.MacAddress;
-                device.Filter = Class.filter_temp;
+                Settings.filter_temp = Settings.filter_temp + " and not ether dst " + device.MacAddress;
+                device.Filter = Settings.filter_temp;
                 // Added after every other step has worked, so a failed attempt leaves no handler
                 // behind for the next attempt to add again.
                 device.OnPacketArrival += new PacketArrivalEventHandler(device_OnPacketArrival);
@@ -818,14 +818,14 @@ namespace Syretec
                         // Boolean settings are on only for the exact lowercase text "true";
                         // anything else, including "True", turns them off.
                         string filetype = SYRETECNetwork.GetIniValue("General", "File");
-                        Class.b_FILE = (filetype == "true" ? true : false);
+                        Settings.b_FILE = (filetype == "true" ? true : false);
 
                         string syslog = SYRETECNetwork.GetIniValue("General", "Syslog");
-                        Class.b_SYSLOG = (syslog == "true" ? true : false);
-                        if (Class.b_SYSLOG)
+                        Settings.b_SYSLOG = (syslog == "true" ? true : false);
+                        if (Settings.b_SYSLOG)
                         {
-                            Class.SYSLOGIP = SYRETECNetwork.GetIniValue("General", "Syslog_IP");
-                            if (string.IsNullOrEmpty(Class.SYSLOGIP))
+                            Settings.SYSLOGIP = SYRETECNetwork.GetIniValue("General", "Syslog_IP");
+                            if (string.IsNullOrEmpty(Settings.SYSLOGIP))
                             {
                                 if (Environment.UserInteractive)
                                 {
@@ -847,7 +847,7 @@ namespace Syretec
                         // The device number indexes the capture device list in Devicestart; an
                         // empty or non-numeric value throws here and is reported by the outer
                         // handler.
-                        Class.intDevice = Convert.ToInt16(device);
+                        Settings.intDevice = Convert.ToInt16(device);
                         string Trust_IP = SYRETECNetwork.GetIniValue("Network", "Trust_IP");
                         String[] byIP;
                         String[] subIP;
@@ -901,7 +901,7 @@ namespace Syretec
                         }
 
                         string Skip_System_Use = SYRETECNetwork.GetIniValue("Network", "Skip_System_Use");
-                        Class.b_System = (Skip_System_Use == "true" ? true : false);
+                        Settings.b_System = (Skip_System_Use == "true" ? true : false);
 
                         if (byIP != null)
                         {
@@ -922,7 +922,7 @@ namespace Syretec
                                             ippart.Append(ipFragments[1]);
                                             ippart.Append(".");
                                             ippart.Append(ipFragments[2]);
-                                            Class.Whitelist_Net.Add(ippart.ToString());
+                                            Settings.Whitelist_Net.Add(ippart.ToString());
                                         }
 
                                         if (subIP[1] == "16")
@@ -930,13 +930,13 @@ namespace Syretec
                                             ippart.Append(ipFragments[0]);
                                             ippart.Append(".");
                                             ippart.Append(ipFragments[1]);
-                                            Class.Whitelist_Net.Add(ippart.ToString());
+                                            Settings.Whitelist_Net.Add(ippart.ToString());
                                         }
 
                                         if (subIP[1] == "8")
                                         {
                                             ippart.Append(ipFragments[0]);
-                                            Class.Whitelist_Net.Add(ippart.ToString());
+                                            Settings.Whitelist_Net.Add(ippart.ToString());
                                         }
                                     }
                                 }
@@ -945,7 +945,7 @@ namespace Syretec
                                     string[] ipFragments = subIP[0].Split('.');
                                     if (ipFragments.Length == 4)
                                     {
-                                        Class.Whitelist_IP.Add(subIP[0]);
+                                        Settings.Whitelist_IP.Add(subIP[0]);
                                     }
                                 }
                             }
@@ -968,13 +968,13 @@ namespace Syretec
                                     UInt16 output2 = Convert.ToUInt16(SCPort[1]);
                                     if (output1 < output2)
                                     {
-                                        Class.Whitelist_SRCTCP_Start.Add(output1);
-                                        Class.Whitelist_SRCTCP_End.Add(output2);
+                                        Settings.Whitelist_SRCTCP_Start.Add(output1);
+                                        Settings.Whitelist_SRCTCP_End.Add(output2);
                                     }
                                     else
                                     {
-                                        Class.Whitelist_SRCTCP_Start.Add(output2);
-                                        Class.Whitelist_SRCTCP_End.Add(output1);
+                                        Settings.Whitelist_SRCTCP_Start.Add(output2);
+                                        Settings.Whitelist_SRCTCP_End.Add(output1);
                                     }
                                 }
                                 else
@@ -998,13 +998,13 @@ namespace Syretec
                                     UInt16 output2 = Convert.ToUInt16(SCPort[1]);
                                     if (output1 < output2)
                                     {
-                                        Class.Whitelist_SRCUDP_Start.Add(output1);
-                                        Class.Whitelist_SRCUDP_End.Add(output2);
+                                        Settings.Whitelist_SRCUDP_Start.Add(output1);
+                                        Settings.Whitelist_SRCUDP_End.Add(output2);
                                     }
                                     else
                                     {
-                                        Class.Whitelist_SRCUDP_Start.Add(output2);
-                                        Class.Whitelist_SRCUDP_End.Add(output1);
+                                        Settings.Whitelist_SRCUDP_Start.Add(output2);
+                                        Settings.Whitelist_SRCUDP_End.Add(output1);
                                     }
                                 }
                                 else
@@ -1028,13 +1028,13 @@ namespace Syretec
                                     UInt16 output2 = Convert.ToUInt16(SCPort[1]);
                                     if (output1 < output2)
                                     {
-                                        Class.Whitelist_DSTTCP_Start.Add(output1);
-                                        Class.Whitelist_DSTTCP_End.Add(output2);
+                                        Settings.Whitelist_DSTTCP_Start.Add(output1);
+                                        Settings.Whitelist_DSTTCP_End.Add(output2);
                                     }
                                     else
                                     {
-                                        Class.Whitelist_DSTTCP_Start.Add(output2);
-                                        Class.Whitelist_DSTTCP_End.Add(output1);
+                                        Settings.Whitelist_DSTTCP_Start.Add(output2);
+                                        Settings.Whitelist_DSTTCP_End.Add(output1);
                                     }
                                 }
                                 else
@@ -1058,13 +1058,13 @@ namespace Syretec
                                     UInt16 output2 = Convert.ToUInt16(SCPort[1]);
                                     if (output1 < output2)
                                     {
-                                        Class.Whitelist_DSTUDP_Start.Add(output1);
-                                        Class.Whitelist_DSTUDP_End.Add(output2);
+                                        Settings.Whitelist_DSTUDP_Start.Add(output1);
+                                        Settings.Whitelist_DSTUDP_End.Add(output2);
                                     }
                                     else
                                     {
-                                        Class.Whitelist_DSTUDP_Start.Add(output2);
-                                        Class.Whitelist_DSTUDP_End.Add(output1);
+                                        Settings.Whitelist_DSTUDP_Start.Add(output2);
+                                        Settings.Whitelist_DSTUDP_End.Add(output1);
                                     }
                                 }
                                 else
@@ -1083,30 +1083,30 @@ namespace Syretec
 
                         // No leading space is needed here because the base text ends with a space;
                         // later groups start with " and ".
-                        if (Class.Whitelist_Net.Count >= 1)
+                        if (Settings.Whitelist_Net.Count >= 1)
                         {
                             temp_string.Append("and ");
-                            for (int i = 0; i < Class.Whitelist_Net.Count; i++)
+                            for (int i = 0; i < Settings.Whitelist_Net.Count; i++)
                             {
                                 temp_string.Append("not ");
                                 temp_string.Append("dst net ");
-                                temp_string.Append(Class.Whitelist_Net[i]);
-                                if (i != (Class.Whitelist_Net.Count - 1))
+                                temp_string.Append(Settings.Whitelist_Net[i]);
+                                if (i != (Settings.Whitelist_Net.Count - 1))
                                 {
                                     temp_string.Append(" and ");
                                 }
                             }
                         }
 
-                        if (Class.Whitelist_IP.Count >= 1)
+                        if (Settings.Whitelist_IP.Count >= 1)
                         {
                             temp_string.Append(" and ");
-                            for (int i = 0; i < Class.Whitelist_IP.Count; i++)
+                            for (int i = 0; i < Settings.Whitelist_IP.Count; i++)
                             {
                                 temp_string.Append("not ");
                                 temp_string.Append("dst host ");
-                                temp_string.Append(Class.Whitelist_IP[i]);
-                                if (i != (Class.Whitelist_IP.Count - 1))
+                                temp_string.Append(Settings.Whitelist_IP[i]);
+                                if (i != (Settings.Whitelist_IP.Count - 1))
                                 {
                                     temp_string.Append(" and ");
                                 }
@@ -1173,7 +1173,7 @@ namespace Syretec
                             }
                         }
 
-                        Class.filter_temp = temp_string.ToString();
+                        Settings.filter_temp = temp_string.ToString();
 
                         // Run under the service control manager when not interactive; otherwise
                         // the same OnStart and OnStop run from the console until a key is pressed.
@@ -1193,9 +1193,9 @@ namespace Syretec
                                 Console.WriteLine("     Device: {0}", SYRETECNetwork.device.Description);
                                 Console.WriteLine("");
                                 Console.WriteLine("Logging");
-                                Console.WriteLine("     Syslog Send: {0}", Class.b_SYSLOG.ToString());
-                                Console.WriteLine("     Syslog IP: {0}", Class.SYSLOGIP);
-                                Console.WriteLine("     File Write: {0}", Class.b_FILE.ToString());
+                                Console.WriteLine("     Syslog Send: {0}", Settings.b_SYSLOG.ToString());
+                                Console.WriteLine("     Syslog IP: {0}", Settings.SYSLOGIP);
+                                Console.WriteLine("     File Write: {0}", Settings.b_FILE.ToString());
                                 Console.WriteLine("     File log Path: {0}", filepath);
                                 Console.WriteLine("");
                                 Console.WriteLine("Filter");
@@ -1205,7 +1205,7 @@ namespace Syretec
                                 Console.WriteLine("     Trust SRC TCP: {0}", Trust_ServicePort_TCP);
                                 Console.WriteLine("     Trust SRC UDP: {0}", Trust_ServicePort_UDP);
 
-                                Console.WriteLine("     Skip System Use: {0}", Class.b_System);
+                                Console.WriteLine("     Skip System Use: {0}", Settings.b_System);
                                 Console.WriteLine("");
                                 Console.WriteLine("System running; press any key to stop");
                                 Console.ReadKey(true);

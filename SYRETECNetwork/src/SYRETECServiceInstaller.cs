@@ -9,7 +9,7 @@ namespace Syretec
     /// Process-wide settings shared through static fields; every reader sees the same values and
     /// nothing here guards concurrent writes.
     /// </summary>
-    internal class Class
+    internal class Settings
     {
         public static bool b_SYSLOG = false;
         public static bool b_FILE = false;

@@ -1,6 +1,6 @@
 namespace Syretec
 {
-    class Class
+    class Settings
     {
         static public bool b_Systemmonitoring = false;
         static public bool b_Applicationmonitoring = false;

@@ -8,7 +8,7 @@ namespace Syretec
     /// Process-wide settings filled once by Main from syretec.ini before the service starts; the
     /// watcher handlers and the background thread only read them afterwards.
     /// </summary>
-    class Class
+    class Settings
     {
         public static bool b_FILE = false;
         public static bool b_SYSLOG = false;

@@ -17,7 +17,7 @@ namespace Syretec
 
     /// <summary>
     /// Runs as a Windows service, or as a console app when the session is interactive. EventLog
-    /// callbacks fill PacketQueue, and one worker thread drains it to syslog, file and console.
+    /// callbacks fill EventQueue, and one worker thread drains it to syslog, file and console.
     /// </summary>
     public class JalvoLio : ServiceBase
     {
@@ -27,7 +27,7 @@ namespace Syretec
         /// Guarded by QueueLock. The worker swaps in a fresh list instead of clearing this one, so
         /// producers never wait on I/O.
         /// </summary>
-        private static List<Capturedata> PacketQueue = new List<Capturedata>();
+        private static List<Capturedata> EventQueue = new List<Capturedata>();
         private Thread workThread;
         private static String localPath;
         private static bool BackgroundThreadStop = false;
@@ -55,40 +55,40 @@ namespace Syretec
 
             if (Settings.b_LoginSuccess || Settings.b_LoginFail)
             {
-                EventLog eventLog1 = new EventLog();
-                ((System.ComponentModel.ISupportInitialize)(eventLog1)).BeginInit();
+                EventLog securityLog = new EventLog();
+                securityLog.BeginInit();
 
-                eventLog1.EnableRaisingEvents = true;
-                eventLog1.Log = "Security";
-                eventLog1.EntryWritten += new EntryWrittenEventHandler(this.eventLog1_EntryWritten);
+                securityLog.EnableRaisingEvents = true;
+                securityLog.Log = "Security";
+                securityLog.EntryWritten += new EntryWrittenEventHandler(this.securityLog_EntryWritten);
 
-                ((System.ComponentModel.ISupportInitialize)(eventLog1)).EndInit();
+                securityLog.EndInit();
             }
 
             if(Settings.b_Systemmonitoring)
             {
-                EventLog eventLog2 = new EventLog();
-                ((System.ComponentModel.ISupportInitialize)(eventLog2)).BeginInit();
+                EventLog systemLog = new EventLog();
+                systemLog.BeginInit();
 
-                eventLog2.EnableRaisingEvents = true;
-                eventLog2.Log = "System";
-                eventLog2.EntryWritten += new EntryWrittenEventHandler(this.eventLog2_EntryWritten);
+                systemLog.EnableRaisingEvents = true;
+                systemLog.Log = "System";
+                systemLog.EntryWritten += new EntryWrittenEventHandler(this.systemLog_EntryWritten);
 
 
-                ((System.ComponentModel.ISupportInitialize)(eventLog2)).EndInit();
+                systemLog.EndInit();
             }
 
             if (Settings.b_Applicationmonitoring)
             {
-                EventLog eventLog3 = new EventLog();
-                ((System.ComponentModel.ISupportInitialize)(eventLog3)).BeginInit();
+                EventLog applicationLog = new EventLog();
+                applicationLog.BeginInit();
 
-                eventLog3.EnableRaisingEvents = true;
-                eventLog3.Log = "Application";
-                eventLog3.EntryWritten += new EntryWrittenEventHandler(this.eventLog3_EntryWritten);
+                applicationLog.EnableRaisingEvents = true;
+                applicationLog.Log = "Application";
+                applicationLog.EntryWritten += new EntryWrittenEventHandler(this.applicationLog_EntryWritten);
 
 
-                ((System.ComponentModel.ISupportInitialize)(eventLog3)).EndInit();
+                applicationLog.EndInit();
             }
         }
 
@@ -111,59 +111,59 @@ namespace Syretec
         {
             while (!BackgroundThreadStop)
             {
-                bool Packets = true;
+                bool isEmptyQueue = true;
 
                 lock (QueueLock)
                 {
-                    if (PacketQueue.Count != 0) Packets = false;
+                    if (EventQueue.Count != 0) isEmptyQueue = false;
                 }
 
-                if (Packets)
+                if (isEmptyQueue)
                 {
                     System.Threading.Thread.Sleep(250);
                     continue;
                 }
 
-                List<Capturedata> tmpPacketQueue;
+                List<Capturedata> tmpEventQueue;
 
                 // Takes the whole list in a single swap, so entries added during the output below
                 // go into the next batch.
                 lock (QueueLock)
                 {
-                    tmpPacketQueue = PacketQueue;
-                    PacketQueue = new List<Capturedata>();
+                    tmpEventQueue = EventQueue;
+                    EventQueue = new List<Capturedata>();
                 }
 
-                foreach (Capturedata WriteData in tmpPacketQueue)
+                foreach (Capturedata WriteData in tmpEventQueue)
                 {
                     // 198 and 199 are the internal markers for logon success and logon failure set
-                    // by eventLog1_EntryWritten. All other levels are system or application
+                    // by securityLog_EntryWritten. All other levels are system or application
                     // entries.
                     if (WriteData.level == 198 || WriteData.level == 199)
                     {
-                        bool eventLogData = false;
+                        bool report = false;
                         string AccountName = null;
                         string SourceAddress = null;
 
-                        if (Settings.adminaccount == false)
+                        if (Settings.reportAllLogons == false)
                         {
                             // An ordinal, case-sensitive substring match on the whole message.
-                            eventLogData = WriteData.message.Contains(Settings.Text);
+                            report = WriteData.message.Contains(Settings.Text);
                         }
                         else
                         {
-                            eventLogData = true;
+                            report = true;
                         }
 
 
-                        if (eventLogData)
+                        if (report)
                         {
                             // Scans for the account and source-address lines in both the Korean
                             // and the English message layouts. Tabs are stripped first, then the
                             // label width is cut from the front.
                             string[] entries = Regex.Split(WriteData.message, "\r\n");
 
-                            int i = 0;
+                            int matched = 0;
                             foreach (var item in entries)
                             {
                                 if (item.TrimStart().StartsWith("계정 이름:"))
@@ -171,9 +171,8 @@ namespace Syretec
                                     // \t 삭제
                                     string delword1 = item.Replace("\t", "");
                                     // 문자열 삭제
-                                    string AccountName1 = delword1.Remove(0, 6);
-                                    AccountName = AccountName1;
-                                    i++;
+                                    AccountName = delword1.Remove(0, 6);
+                                    matched++;
                                 }
 
                                 if (item.TrimStart().StartsWith("Account Name:"))
@@ -181,9 +180,8 @@ namespace Syretec
                                     // \t 삭제
                                     string delword1 = item.Replace("\t", "");
                                     // 문자열 삭제
-                                    string AccountName1 = delword1.Remove(0, 13);
-                                    AccountName = AccountName1;
-                                    i++;
+                                    AccountName = delword1.Remove(0, 13);
+                                    matched++;
                                 }
 
                                 if (item.Contains("원본 네트워크 주소:"))
@@ -191,9 +189,8 @@ namespace Syretec
                                     // \t 삭제
                                     string delword2 = item.Replace("\t", "");
                                     // 문자열 삭제
-                                    string SourceAddress1 = delword2.Remove(0, 11);
-                                    SourceAddress = SourceAddress1;
-                                    i++;
+                                    SourceAddress = delword2.Remove(0, 11);
+                                    matched++;
                                 }
 
 
@@ -202,15 +199,14 @@ namespace Syretec
                                     // \t 삭제
                                     string delword2 = item.Replace("\t", "");
                                     // 문자열 삭제
-                                    string SourceAddress1 = delword2.Remove(0, 23);
-                                    SourceAddress = SourceAddress1;
-                                    i++;
+                                    SourceAddress = delword2.Remove(0, 23);
+                                    matched++;
                                 }
 
                                 // Three matched lines end the scan early. A logon message has two
                                 // account-name lines, and the third match is usually the source
                                 // address.
-                                if (i == 3)
+                                if (matched == 3)
                                     break;
                             }
 
@@ -279,7 +275,7 @@ namespace Syretec
                                 }
                                 catch (Exception Ex)
                                 {
-                                    Console.WriteLine(Ex.Message.ToString());
+                                    Console.WriteLine(Ex.Message);
                                 }
                             }
 
@@ -290,12 +286,12 @@ namespace Syretec
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.Append("EventID: ");
-                        sb.Append(WriteData.id.ToString());
+                        sb.Append(WriteData.id);
                         sb.Append(" --> ");
                         sb.Append(WriteData.source);
                         // Example: "EventID: 7036 --> Service Control Manager: first line". The
                         // level prefix is added only for syslog.
-                        sb.Append(": " + WriteData.message.ToString());
+                        sb.Append(": " + WriteData.message);
 
                         if (Settings.b_Syslog)
                         {
@@ -303,12 +299,11 @@ namespace Syretec
                             UdpClient syslogSocket = new UdpClient();
                             try
                             {
-                                string syslogI;
                                 // System levels 27 and 28 and application levels 235 and 236
                                 // become the syslog <PRI> value.
-                                syslogI = "<" + WriteData.level + "> " + sb.ToString();
+                                string syslogMessage = "<" + WriteData.level + "> " + sb.ToString();
 
-                                byte[] syslogData = Encoding.UTF8.GetBytes(syslogI);
+                                byte[] syslogData = Encoding.UTF8.GetBytes(syslogMessage);
 
                                 syslogSocket.Send(syslogData, syslogData.Length, Settings.Syslogip, 514);
                             }
@@ -353,7 +348,7 @@ namespace Syretec
                             }
                             catch (Exception Ex)
                             {
-                                Console.WriteLine(Ex.Message.ToString());
+                                Console.WriteLine(Ex.Message);
                             }
                         }
 
@@ -393,12 +388,9 @@ namespace Syretec
         /// Opens its own reader and walks every entry past SecurityLastCount. It queues every
         /// matching logon, and at the end it marks all entries as seen.
         /// </summary>
-        private void eventLog1_EntryWritten(object sender, EntryWrittenEventArgs e)
+        private void securityLog_EntryWritten(object sender, EntryWrittenEventArgs e)
         {
-
-            String Logname = "Security";
-
-            EventLog aLog = new EventLog(Logname);
+            EventLog aLog = new EventLog("Security");
 
             Settings.SecurityLastCount = StillSeen(aLog, Settings.SecurityLastCount, ref Settings.SecurityFirstIndex);
             if (aLog.Entries.Count > Settings.SecurityLastCount)
@@ -417,7 +409,7 @@ namespace Syretec
 
                         lock (QueueLock)
                         {
-                            PacketQueue.Add(e1);
+                            EventQueue.Add(e1);
                         }
                     }
                     else if (aLog.Entries[i].InstanceId == 4625 && Settings.b_LoginFail == true)
@@ -430,7 +422,7 @@ namespace Syretec
 
                         lock (QueueLock)
                         {
-                            PacketQueue.Add(e2);
+                            EventQueue.Add(e2);
                         }
                     }
                 }
@@ -440,11 +432,9 @@ namespace Syretec
             aLog.Close();
         }
 
-        private void eventLog2_EntryWritten(object sender, EntryWrittenEventArgs e)
+        private void systemLog_EntryWritten(object sender, EntryWrittenEventArgs e)
         {
-            String Logname = "System";
-
-            EventLog aLog = new EventLog(Logname);
+            EventLog aLog = new EventLog("System");
 
             // A full log drops its oldest entries, and StillSeen moves the count back by as many.
             // When a cleared log starts its record numbers again, the count falls below
@@ -471,7 +461,7 @@ namespace Syretec
                         e1.message = entries[0];
                         lock (QueueLock)
                         {
-                            PacketQueue.Add(e1);
+                            EventQueue.Add(e1);
                         }
                     }
 
@@ -482,11 +472,9 @@ namespace Syretec
             }
             aLog.Close();
         }
-        private void eventLog3_EntryWritten(object sender, EntryWrittenEventArgs e)
+        private void applicationLog_EntryWritten(object sender, EntryWrittenEventArgs e)
         {
-            String Logname = "Application";
-
-            EventLog aLog = new EventLog(Logname);
+            EventLog aLog = new EventLog("Application");
 
             Settings.ApplicationLastCount = StillSeen(aLog, Settings.ApplicationLastCount, ref Settings.ApplicationFirstIndex);
             if (aLog.Entries.Count > Settings.ApplicationLastCount)
@@ -509,7 +497,7 @@ namespace Syretec
 
                         lock (QueueLock)
                         {
-                            PacketQueue.Add(e1);
+                            EventQueue.Add(e1);
                         }
                     }
                     Settings.ApplicationLastCount = Settings.ApplicationLastCount + 1;
@@ -762,7 +750,7 @@ namespace Syretec
                         Settings.Text = GetIniValue("Eventlog", "Text");
                         if (string.IsNullOrEmpty(Settings.Text))
                         {
-                            Settings.adminaccount = true;
+                            Settings.reportAllLogons = true;
                         }
                     }
 

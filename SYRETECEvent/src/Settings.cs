@@ -15,10 +15,10 @@ namespace Syretec
         static public string deviceName = System.Net.Dns.GetHostName();
         /// <summary>
         /// Substring that a logon message must contain to be reported. When it is empty,
-        /// adminaccount is set and every logon is reported.
+        /// reportAllLogons is set and every logon is reported.
         /// </summary>
         static public string Text = "";
-        static public bool adminaccount = false;
+        static public bool reportAllLogons = false;
         /// <summary>
         /// Entry counts already seen in each log. Main seeds them with the current count so that
         /// older entries are never reported.

@@ -194,7 +194,7 @@ namespace Syretec
 
                 Settings.sLogfilename = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                 Settings.sLogfilename += "\\Log\\File_";
-                Settings.sLogfilename += (DateTime.Now.ToString("yyyyMMdd"));
+                Settings.sLogfilename += DateTime.Now.ToString("yyyyMMdd");
                 Settings.sLogfilename += ".log";
 
                 // OpenOrCreate followed by a seek to the end acts as an append; without the seek,
@@ -226,7 +226,7 @@ namespace Syretec
             }
             catch (SocketException ce)
             {
-                Console.WriteLine(ce.Message.ToString());
+                Console.WriteLine(ce.Message);
             }
         }
 
@@ -246,15 +246,12 @@ namespace Syretec
             {
                 workThread = new Thread(BackgroundThread);
                 workThread.Start();
-                String Filepath = Settings.Filepath;
-                String[] _filepath;
-                _filepath = Filepath.Split(',');
+                String[] _filepath = Settings.Filepath.Split(',');
                 _watchers = new FileSystemWatcher[_filepath.Length];
                 int i = 0;
                 foreach (String spath in _filepath)
                 {
-                    FileSystemWatcher fileSystemWatcher;
-                    fileSystemWatcher = new FileSystemWatcher();
+                    FileSystemWatcher fileSystemWatcher = new FileSystemWatcher();
                     fileSystemWatcher.Path = spath;
                     fileSystemWatcher.IncludeSubdirectories = Settings.b_Subdir;
                     // This holds only the single-pattern case; with several FileType values it
@@ -318,7 +315,7 @@ namespace Syretec
         private void fileSystemWatcher_Created(object sender, FileSystemEventArgs e)
         {
             bool whitelisted = false;
-            string path = e.FullPath.ToString().ToUpper();
+            string path = e.FullPath.ToUpper();
 
             if (Settings.Whitelist.Count >= 1)
             {
@@ -628,11 +625,11 @@ namespace Syretec
                     String[] _whitelist;
 
                     Settings.Filepath = GetIniValue("File", "DirectoryPath");
-                    String Whitelist = GetIniValue("File", "Trust_List");
+                    String Trust_List = GetIniValue("File", "Trust_List");
 
-                    if (!String.IsNullOrEmpty(Whitelist))
+                    if (!String.IsNullOrEmpty(Trust_List))
                     {
-                        _whitelist = Whitelist.Split(',');
+                        _whitelist = Trust_List.Split(',');
                     }
                     else
                     {
@@ -643,18 +640,17 @@ namespace Syretec
                     {
                         foreach (String Sitem in _whitelist)
                         {
-                            string temp = Sitem.ToUpper();
-                            Settings.Whitelist.Add(temp);
+                            Settings.Whitelist.Add(Sitem.ToUpper());
                         }
                     }
 
                     String[] _filefilter;
 
-                    String Filefilter = GetIniValue("File", "FileType");
+                    String FileType = GetIniValue("File", "FileType");
 
-                    if (!String.IsNullOrEmpty(Filefilter))
+                    if (!String.IsNullOrEmpty(FileType))
                     {
-                        _filefilter = Filefilter.Split(',');
+                        _filefilter = FileType.Split(',');
                     }
                     else
                     {
@@ -673,8 +669,7 @@ namespace Syretec
                         {
                             foreach (String Sitem in _filefilter)
                             {
-                                string temp = Sitem.ToUpper();
-                                Settings.Filefilter.Add(temp);
+                                Settings.Filefilter.Add(Sitem.ToUpper());
                             }
                         }
                     }
@@ -685,11 +680,11 @@ namespace Syretec
 
                     // Only the exact lowercase string "true" switches a flag on; "True" or "1"
                     // counts as false.
-                    Settings.b_Subdir = GetIniValue("File", "Include_Subdirectory") == "true" ? true : false;
-                    Settings.b_Create = GetIniValue("File", "Create") == "true" ? true : false;
-                    Settings.b_Delete = GetIniValue("File", "Delete") == "true" ? true : false;
-                    Settings.b_FILE = GetIniValue("General", "File") == "true" ? true : false;
-                    Settings.b_SYSLOG = GetIniValue("General", "Syslog") == "true" ? true : false;
+                    Settings.b_Subdir = GetIniValue("File", "Include_Subdirectory") == "true";
+                    Settings.b_Create = GetIniValue("File", "Create") == "true";
+                    Settings.b_Delete = GetIniValue("File", "Delete") == "true";
+                    Settings.b_FILE = GetIniValue("General", "File") == "true";
+                    Settings.b_SYSLOG = GetIniValue("General", "Syslog") == "true";
 
                     if (Settings.b_SYSLOG)
                     {
@@ -724,8 +719,7 @@ namespace Syretec
                     {
                         try
                         {
-                            String path;
-                            path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                            String path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                             path += "\\log";
 
                             Console.WriteLine("Starting...");
@@ -734,19 +728,19 @@ namespace Syretec
                             service.OnStart(args);
                             Console.WriteLine("Monitoring");
                             Console.WriteLine("     Directory: {0}", Settings.Filepath);
-                            Console.WriteLine("     FileType: {0}", Filefilter);
+                            Console.WriteLine("     FileType: {0}", FileType);
                             Console.WriteLine("");
                             Console.WriteLine("Logging");
-                            Console.WriteLine("     Syslog Send: {0}", Settings.b_SYSLOG.ToString());
+                            Console.WriteLine("     Syslog Send: {0}", Settings.b_SYSLOG);
                             Console.WriteLine("     Syslog IP: {0}", Settings.SYSLOGIP);
-                            Console.WriteLine("     File Write: {0}", Settings.b_FILE.ToString());
+                            Console.WriteLine("     File Write: {0}", Settings.b_FILE);
                             Console.WriteLine("     File log Path: {0}", path);
                             Console.WriteLine("");
                             Console.WriteLine("Filter");
                             Console.WriteLine("     Include Subdirectory: {0}", Settings.b_Subdir);
                             Console.WriteLine("     Create: {0}", Settings.b_Create);
                             Console.WriteLine("     Delete: {0}", Settings.b_Delete);
-                            Console.WriteLine("     Trust File: {0}", Whitelist);
+                            Console.WriteLine("     Trust File: {0}", Trust_List);
                             Console.WriteLine("");
                             Console.WriteLine("System running; press any key to stop");
                             Console.ReadKey(true);

@@ -171,7 +171,7 @@ namespace Syretec
         /// </summary>
         private static bool Whitelist(string protocol, int dstport, int srcport)
         {
-            bool done = false;
+            bool trusted = false;
             int i = 0;
             switch (protocol)
             {
@@ -184,18 +184,18 @@ namespace Syretec
                             // of the same range, always added in pairs with the smaller end first.
                             if (srcport >= Settings.Whitelist_SRCTCP_Start[i] && srcport <= Settings.Whitelist_SRCTCP_End[i])
                             {
-                                done = true;
+                                trusted = true;
                                 break;
                             }
                         }
                     }
-                    if (!done && Settings.Whitelist_DSTTCP_Start.Count >= 1)
+                    if (!trusted && Settings.Whitelist_DSTTCP_Start.Count >= 1)
                     {
                         for (i = 0; i < Settings.Whitelist_DSTTCP_Start.Count; i++)
                         {
                             if (dstport >= Settings.Whitelist_DSTTCP_Start[i] && dstport <= Settings.Whitelist_DSTTCP_End[i])
                             {
-                                done = true;
+                                trusted = true;
                                 break;
                             }
                         }
@@ -208,18 +208,18 @@ namespace Syretec
                         {
                             if (srcport >= Settings.Whitelist_SRCUDP_Start[i] && srcport <= Settings.Whitelist_SRCUDP_End[i])
                             {
-                                done = true;
+                                trusted = true;
                                 break;
                             }
                         }
                     }
-                    if (!done && Settings.Whitelist_DSTUDP_Start.Count >= 1)
+                    if (!trusted && Settings.Whitelist_DSTUDP_Start.Count >= 1)
                     {
                         for (i = 0; i < Settings.Whitelist_DSTUDP_Start.Count; i++)
                         {
                             if (dstport >= Settings.Whitelist_DSTUDP_Start[i] && dstport <= Settings.Whitelist_DSTUDP_End[i])
                             {
-                                done = true;
+                                trusted = true;
                                 break;
                             }
                         }
@@ -227,10 +227,10 @@ namespace Syretec
                     break;
                 // A null or unknown protocol code is never whitelisted.
                 default:
-                    done = false;
+                    trusted = false;
                     break;
             }
-            return done;
+            return trusted;
         }
 
         /// <summary>
@@ -240,7 +240,7 @@ namespace Syretec
         /// </summary>
         private static string Processname(string ip, int dstport)
         {
-            string substring = null;
+            string procName = null;
             try
             {
                 using (Process p = new Process())
@@ -259,8 +259,7 @@ namespace Syretec
                     StreamReader stdOutput = p.StandardOutput;
                     string output = stdOutput.ReadToEnd();
                     p.WaitForExit();
-                    string exitStatus = p.ExitCode.ToString();
-                    ip = String.Format(ip + ":" + dstport.ToString());
+                    ip = ip + ":" + dstport;
                     string[] rows = Regex.Split(output, "\r\n");
 
                     foreach (string row in rows)
@@ -273,14 +272,14 @@ namespace Syretec
                                 // netstat -o rows have no state column for UDP, so the PID is the
                                 // fifth token for UDP and the sixth for TCP; a leading space on
                                 // each row makes tokens[0] empty.
-                                substring = tokens[1] == "UDP" ? LookupProcess(Convert.ToInt32(tokens[4])) : LookupProcess(Convert.ToInt32(tokens[5]));
+                                procName = tokens[1] == "UDP" ? LookupProcess(Convert.ToInt32(tokens[4])) : LookupProcess(Convert.ToInt32(tokens[5]));
                                 break;
                             }
                         }
                     }
-                    if (String.IsNullOrEmpty(substring))
+                    if (String.IsNullOrEmpty(procName))
                     {
-                        substring = "Unknown";
+                        procName = "Unknown";
                     }
                 }
             }
@@ -288,7 +287,7 @@ namespace Syretec
             {
                 EventLogger.LogEvent("queue process failed with message: " + e.Message, EventLogEntryType.Warning);
             }
-            return substring;
+            return procName;
         }
 
         /// <summary>
@@ -328,16 +327,13 @@ namespace Syretec
                 {
                     try
                     {
-                        bool skip = false;
+                        bool skip = Whitelist(capturedata.protocol, capturedata.dstport, capturedata.srcport);
 
-                        skip = Whitelist(capturedata.protocol, capturedata.dstport, capturedata.srcport);
-
-                        string Process_name = null;
-                        Process_name = Processname(capturedata.dstip, capturedata.dstport);
+                        string processName = Processname(capturedata.dstip, capturedata.dstport);
 
                         // With Skip_System_Use set, connections whose process cannot be found in
                         // netstat are dropped as well as whitelisted ones.
-                        if (Process_name == "Unknown" && Settings.b_System)
+                        if (processName == "Unknown" && Settings.b_System)
                         {
                             skip = true;
                         }
@@ -381,7 +377,7 @@ namespace Syretec
                                     lastProtocol = capturedata.protocol;
                                     lastPort = capturedata.dstport;
                                     lastsrcPort = capturedata.srcport;
-                                    lastProcess = Process_name;
+                                    lastProcess = processName;
                                     sameipcount = 1;
                                 }
                             }
@@ -452,7 +448,7 @@ namespace Syretec
             }
             catch (SocketException e)
             {
-                Console.WriteLine(e.Message.ToString());
+                Console.WriteLine(e.Message);
             }
         }
 
@@ -525,8 +521,8 @@ namespace Syretec
                 device.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
                 // Frames addressed to this adapter's own MAC are excluded, so the capture only
                 // sees traffic that is not destined to this machine's adapter.
-                Settings.filter_temp = Settings.filter_temp + " and not ether dst " + device.MacAddress;
-                device.Filter = Settings.filter_temp;
+                Settings.CaptureFilter = Settings.CaptureFilter + " and not ether dst " + device.MacAddress;
+                device.Filter = Settings.CaptureFilter;
                 // Added after every other step has worked, so a failed attempt leaves no handler
                 // behind for the next attempt to add again.
                 device.OnPacketArrival += new PacketArrivalEventHandler(device_OnPacketArrival);
@@ -817,11 +813,9 @@ namespace Syretec
                     {
                         // Boolean settings are on only for the exact lowercase text "true";
                         // anything else, including "True", turns them off.
-                        string filetype = SYRETECNetwork.GetIniValue("General", "File");
-                        Settings.b_FILE = (filetype == "true" ? true : false);
+                        Settings.b_FILE = SYRETECNetwork.GetIniValue("General", "File") == "true";
 
-                        string syslog = SYRETECNetwork.GetIniValue("General", "Syslog");
-                        Settings.b_SYSLOG = (syslog == "true" ? true : false);
+                        Settings.b_SYSLOG = SYRETECNetwork.GetIniValue("General", "Syslog") == "true";
                         if (Settings.b_SYSLOG)
                         {
                             Settings.SYSLOGIP = SYRETECNetwork.GetIniValue("General", "Syslog_IP");
@@ -843,11 +837,10 @@ namespace Syretec
                     }
 
                     {
-                        string device = SYRETECNetwork.GetIniValue("Network", "Device");
                         // The device number indexes the capture device list in Devicestart; an
                         // empty or non-numeric value throws here and is reported by the outer
                         // handler.
-                        Settings.intDevice = Convert.ToInt16(device);
+                        Settings.intDevice = Convert.ToInt16(SYRETECNetwork.GetIniValue("Network", "Device"));
                         string Trust_IP = SYRETECNetwork.GetIniValue("Network", "Trust_IP");
                         String[] byIP;
                         String[] subIP;
@@ -860,48 +853,47 @@ namespace Syretec
                             byIP = null;
                         }
                         string Trust_ServicePort_TCP = SYRETECNetwork.GetIniValue("Network", "Trust_ServicePort_TCP");
-                        String[] byRang_ServiceTCP;
+                        String[] byRange_ServiceTCP;
                         if (!String.IsNullOrEmpty(Trust_ServicePort_TCP))
                         {
-                            byRang_ServiceTCP = Trust_ServicePort_TCP.Split(',');
+                            byRange_ServiceTCP = Trust_ServicePort_TCP.Split(',');
                         }
                         else
                         {
-                            byRang_ServiceTCP = null;
+                            byRange_ServiceTCP = null;
                         }
                         string Trust_ServicePort_UDP = SYRETECNetwork.GetIniValue("Network", "Trust_ServicePort_UDP");
-                        String[] byRang_ServiceUDP;
+                        String[] byRange_ServiceUDP;
                         if (!String.IsNullOrEmpty(Trust_ServicePort_UDP))
                         {
-                            byRang_ServiceUDP = Trust_ServicePort_UDP.Split(',');
+                            byRange_ServiceUDP = Trust_ServicePort_UDP.Split(',');
                         }
                         else
                         {
-                            byRang_ServiceUDP = null;
+                            byRange_ServiceUDP = null;
                         }
                         string Trust_DestinationPort_TCP = SYRETECNetwork.GetIniValue("Network", "Trust_DestinationPort_TCP");
-                        String[] byRang_DestinationTCP;
+                        String[] byRange_DestinationTCP;
                         if (!String.IsNullOrEmpty(Trust_DestinationPort_TCP))
                         {
-                            byRang_DestinationTCP = Trust_DestinationPort_TCP.Split(',');
+                            byRange_DestinationTCP = Trust_DestinationPort_TCP.Split(',');
                         }
                         else
                         {
-                            byRang_DestinationTCP = null;
+                            byRange_DestinationTCP = null;
                         }
                         string Trust_DestinationPort_UDP = SYRETECNetwork.GetIniValue("Network", "Trust_DestinationPort_UDP");
-                        String[] byRang_DestinationUDP;
+                        String[] byRange_DestinationUDP;
                         if (!String.IsNullOrEmpty(Trust_DestinationPort_UDP))
                         {
-                            byRang_DestinationUDP = Trust_DestinationPort_UDP.Split(',');
+                            byRange_DestinationUDP = Trust_DestinationPort_UDP.Split(',');
                         }
                         else
                         {
-                            byRang_DestinationUDP = null;
+                            byRange_DestinationUDP = null;
                         }
 
-                        string Skip_System_Use = SYRETECNetwork.GetIniValue("Network", "Skip_System_Use");
-                        Settings.b_System = (Skip_System_Use == "true" ? true : false);
+                        Settings.b_System = SYRETECNetwork.GetIniValue("Network", "Skip_System_Use") == "true";
 
                         if (byIP != null)
                         {
@@ -951,13 +943,12 @@ namespace Syretec
                             }
                         }
 
-                        if (byRang_ServiceTCP != null)
+                        if (byRange_ServiceTCP != null)
                         {
-                            foreach (string scport_tcp in byRang_ServiceTCP)
+                            foreach (string scport_tcp in byRange_ServiceTCP)
                             {
                                 Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                String[] SCPort;
-                                SCPort = regex1.Split(scport_tcp, 2);
+                                String[] SCPort = regex1.Split(scport_tcp, 2);
                                 // An "a-b" entry becomes an inclusive range checked in Whitelist,
                                 // with the ends ordered so "2000-1000" is stored as 1000 to 2000.
                                 // A single port goes into the capture filter instead, and a value
@@ -985,13 +976,12 @@ namespace Syretec
                             }
                         }
 
-                        if (byRang_ServiceUDP != null)
+                        if (byRange_ServiceUDP != null)
                         {
-                            foreach (string scport_udp in byRang_ServiceUDP)
+                            foreach (string scport_udp in byRange_ServiceUDP)
                             {
                                 Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                String[] SCPort;
-                                SCPort = regex1.Split(scport_udp, 2);
+                                String[] SCPort = regex1.Split(scport_udp, 2);
                                 if (SCPort.Length == 2)
                                 {
                                     UInt16 output1 = Convert.ToUInt16(SCPort[0]);
@@ -1015,13 +1005,12 @@ namespace Syretec
                             }
                         }
 
-                        if (byRang_DestinationTCP != null)
+                        if (byRange_DestinationTCP != null)
                         {
-                            foreach (string scport_tcp in byRang_DestinationTCP)
+                            foreach (string scport_tcp in byRange_DestinationTCP)
                             {
                                 Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                String[] SCPort;
-                                SCPort = regex1.Split(scport_tcp, 2);
+                                String[] SCPort = regex1.Split(scport_tcp, 2);
                                 if (SCPort.Length == 2)
                                 {
                                     UInt16 output1 = Convert.ToUInt16(SCPort[0]);
@@ -1045,13 +1034,12 @@ namespace Syretec
                             }
                         }
 
-                        if (byRang_DestinationUDP != null)
+                        if (byRange_DestinationUDP != null)
                         {
-                            foreach (string scport_udp in byRang_DestinationUDP)
+                            foreach (string scport_udp in byRange_DestinationUDP)
                             {
                                 Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                String[] SCPort;
-                                SCPort = regex1.Split(scport_udp, 2);
+                                String[] SCPort = regex1.Split(scport_udp, 2);
                                 if (SCPort.Length == 2)
                                 {
                                     UInt16 output1 = Convert.ToUInt16(SCPort[0]);
@@ -1078,102 +1066,102 @@ namespace Syretec
                         // Builds a BPF expression that excludes every trusted network, host and
                         // single port, for example "(tcp or udp) and not dst net 10 and not tcp
                         // dst port 80". Devicestart later appends the own-MAC exclusion to it.
-                        StringBuilder temp_string = new StringBuilder();
-                        temp_string.Append("(tcp or udp) ");
+                        StringBuilder filter = new StringBuilder();
+                        filter.Append("(tcp or udp) ");
 
                         // No leading space is needed here because the base text ends with a space;
                         // later groups start with " and ".
                         if (Settings.Whitelist_Net.Count >= 1)
                         {
-                            temp_string.Append("and ");
+                            filter.Append("and ");
                             for (int i = 0; i < Settings.Whitelist_Net.Count; i++)
                             {
-                                temp_string.Append("not ");
-                                temp_string.Append("dst net ");
-                                temp_string.Append(Settings.Whitelist_Net[i]);
+                                filter.Append("not ");
+                                filter.Append("dst net ");
+                                filter.Append(Settings.Whitelist_Net[i]);
                                 if (i != (Settings.Whitelist_Net.Count - 1))
                                 {
-                                    temp_string.Append(" and ");
+                                    filter.Append(" and ");
                                 }
                             }
                         }
 
                         if (Settings.Whitelist_IP.Count >= 1)
                         {
-                            temp_string.Append(" and ");
+                            filter.Append(" and ");
                             for (int i = 0; i < Settings.Whitelist_IP.Count; i++)
                             {
-                                temp_string.Append("not ");
-                                temp_string.Append("dst host ");
-                                temp_string.Append(Settings.Whitelist_IP[i]);
+                                filter.Append("not ");
+                                filter.Append("dst host ");
+                                filter.Append(Settings.Whitelist_IP[i]);
                                 if (i != (Settings.Whitelist_IP.Count - 1))
                                 {
-                                    temp_string.Append(" and ");
+                                    filter.Append(" and ");
                                 }
                             }
                         }
 
                         if (Whitelist_SRCTCP.Count >= 1)
                         {
-                            temp_string.Append(" and ");
+                            filter.Append(" and ");
                             for (int i = 0; i < Whitelist_SRCTCP.Count; i++)
                             {
-                                temp_string.Append("not ");
-                                temp_string.Append("tcp src port ");
-                                temp_string.Append(Whitelist_SRCTCP[i]);
+                                filter.Append("not ");
+                                filter.Append("tcp src port ");
+                                filter.Append(Whitelist_SRCTCP[i]);
                                 if (i != (Whitelist_SRCTCP.Count - 1))
                                 {
-                                    temp_string.Append(" and ");
+                                    filter.Append(" and ");
                                 }
                             }
                         }
 
                         if (Whitelist_DSTTCP.Count >= 1)
                         {
-                            temp_string.Append(" and ");
+                            filter.Append(" and ");
                             for (int i = 0; i < Whitelist_DSTTCP.Count; i++)
                             {
-                                temp_string.Append("not ");
-                                temp_string.Append("tcp dst port ");
-                                temp_string.Append(Whitelist_DSTTCP[i]);
+                                filter.Append("not ");
+                                filter.Append("tcp dst port ");
+                                filter.Append(Whitelist_DSTTCP[i]);
                                 if (i != (Whitelist_DSTTCP.Count - 1))
                                 {
-                                    temp_string.Append(" and ");
+                                    filter.Append(" and ");
                                 }
                             }
                         }
 
                         if (Whitelist_SRCUDP.Count >= 1)
                         {
-                            temp_string.Append(" and ");
+                            filter.Append(" and ");
                             for (int i = 0; i < Whitelist_SRCUDP.Count; i++)
                             {
-                                temp_string.Append("not ");
-                                temp_string.Append("udp src port ");
-                                temp_string.Append(Whitelist_SRCUDP[i]);
+                                filter.Append("not ");
+                                filter.Append("udp src port ");
+                                filter.Append(Whitelist_SRCUDP[i]);
                                 if (i != (Whitelist_SRCUDP.Count - 1))
                                 {
-                                    temp_string.Append(" and ");
+                                    filter.Append(" and ");
                                 }
                             }
                         }
 
                         if (Whitelist_DSTUDP.Count >= 1)
                         {
-                            temp_string.Append(" and ");
+                            filter.Append(" and ");
                             for (int i = 0; i < Whitelist_DSTUDP.Count; i++)
                             {
-                                temp_string.Append("not ");
-                                temp_string.Append("udp dst port ");
-                                temp_string.Append(Whitelist_DSTUDP[i]);
+                                filter.Append("not ");
+                                filter.Append("udp dst port ");
+                                filter.Append(Whitelist_DSTUDP[i]);
                                 if (i != (Whitelist_DSTUDP.Count - 1))
                                 {
-                                    temp_string.Append(" and ");
+                                    filter.Append(" and ");
                                 }
                             }
                         }
 
-                        Settings.filter_temp = temp_string.ToString();
+                        Settings.CaptureFilter = filter.ToString();
 
                         // Run under the service control manager when not interactive; otherwise
                         // the same OnStart and OnStop run from the console until a key is pressed.
@@ -1193,9 +1181,9 @@ namespace Syretec
                                 Console.WriteLine("     Device: {0}", SYRETECNetwork.device.Description);
                                 Console.WriteLine("");
                                 Console.WriteLine("Logging");
-                                Console.WriteLine("     Syslog Send: {0}", Settings.b_SYSLOG.ToString());
+                                Console.WriteLine("     Syslog Send: {0}", Settings.b_SYSLOG);
                                 Console.WriteLine("     Syslog IP: {0}", Settings.SYSLOGIP);
-                                Console.WriteLine("     File Write: {0}", Settings.b_FILE.ToString());
+                                Console.WriteLine("     File Write: {0}", Settings.b_FILE);
                                 Console.WriteLine("     File log Path: {0}", filepath);
                                 Console.WriteLine("");
                                 Console.WriteLine("Filter");

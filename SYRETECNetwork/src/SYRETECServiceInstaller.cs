@@ -45,7 +45,7 @@ namespace Syretec
         public static System.Collections.Generic.List<UInt16> Whitelist_DSTUDP_End = new
             System.Collections.Generic.List<UInt16>();
 
-        public static string filter_temp;
+        public static string CaptureFilter;
     }
     /// <summary>
     /// Marked for InstallUtil, which creates this installer by reflection and runs the process and

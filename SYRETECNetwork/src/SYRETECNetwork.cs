@@ -333,7 +333,7 @@ namespace Syretec
 
                         // With Skip_System_Use set, connections whose process cannot be found in
                         // netstat are dropped as well as whitelisted ones.
-                        if (processName == "Unknown" && Settings.b_System)
+                        if (processName == "Unknown" && Settings.b_SkipSystemUse)
                         {
                             skip = true;
                         }
@@ -893,7 +893,7 @@ namespace Syretec
                             byRange_DestinationUDP = null;
                         }
 
-                        Settings.b_System = SYRETECNetwork.GetIniValue("Network", "Skip_System_Use") == "true";
+                        Settings.b_SkipSystemUse = SYRETECNetwork.GetIniValue("Network", "Skip_System_Use") == "true";
 
                         if (byIP != null)
                         {
@@ -1007,14 +1007,14 @@ namespace Syretec
 
                         if (byRange_DestinationTCP != null)
                         {
-                            foreach (string scport_tcp in byRange_DestinationTCP)
+                            foreach (string dstport_tcp in byRange_DestinationTCP)
                             {
                                 Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                String[] SCPort = regex1.Split(scport_tcp, 2);
-                                if (SCPort.Length == 2)
+                                String[] DSTPort = regex1.Split(dstport_tcp, 2);
+                                if (DSTPort.Length == 2)
                                 {
-                                    UInt16 output1 = Convert.ToUInt16(SCPort[0]);
-                                    UInt16 output2 = Convert.ToUInt16(SCPort[1]);
+                                    UInt16 output1 = Convert.ToUInt16(DSTPort[0]);
+                                    UInt16 output2 = Convert.ToUInt16(DSTPort[1]);
                                     if (output1 < output2)
                                     {
                                         Settings.Whitelist_DSTTCP_Start.Add(output1);
@@ -1028,7 +1028,7 @@ namespace Syretec
                                 }
                                 else
                                 {
-                                    UInt16 output = Convert.ToUInt16(scport_tcp);
+                                    UInt16 output = Convert.ToUInt16(dstport_tcp);
                                     Whitelist_DSTTCP.Add(output);
                                 }
                             }
@@ -1036,14 +1036,14 @@ namespace Syretec
 
                         if (byRange_DestinationUDP != null)
                         {
-                            foreach (string scport_udp in byRange_DestinationUDP)
+                            foreach (string dstport_udp in byRange_DestinationUDP)
                             {
                                 Regex regex1 = new Regex("-", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                String[] SCPort = regex1.Split(scport_udp, 2);
-                                if (SCPort.Length == 2)
+                                String[] DSTPort = regex1.Split(dstport_udp, 2);
+                                if (DSTPort.Length == 2)
                                 {
-                                    UInt16 output1 = Convert.ToUInt16(SCPort[0]);
-                                    UInt16 output2 = Convert.ToUInt16(SCPort[1]);
+                                    UInt16 output1 = Convert.ToUInt16(DSTPort[0]);
+                                    UInt16 output2 = Convert.ToUInt16(DSTPort[1]);
                                     if (output1 < output2)
                                     {
                                         Settings.Whitelist_DSTUDP_Start.Add(output1);
@@ -1057,7 +1057,7 @@ namespace Syretec
                                 }
                                 else
                                 {
-                                    UInt16 output = Convert.ToUInt16(scport_udp);
+                                    UInt16 output = Convert.ToUInt16(dstport_udp);
                                     Whitelist_DSTUDP.Add(output);
                                 }
                             }
@@ -1193,7 +1193,7 @@ namespace Syretec
                                 Console.WriteLine("     Trust SRC TCP: {0}", Trust_ServicePort_TCP);
                                 Console.WriteLine("     Trust SRC UDP: {0}", Trust_ServicePort_UDP);
 
-                                Console.WriteLine("     Skip System Use: {0}", Settings.b_System);
+                                Console.WriteLine("     Skip System Use: {0}", Settings.b_SkipSystemUse);
                                 Console.WriteLine("");
                                 Console.WriteLine("System running; press any key to stop");
                                 Console.ReadKey(true);

@@ -13,7 +13,7 @@ namespace Syretec
     {
         public static bool b_SYSLOG = false;
         public static bool b_FILE = false;
-        public static bool b_System = false;
+        public static bool b_SkipSystemUse = false;
         public static int intDevice;
         /// <summary>
         /// Empty until set, so code that uses it for remote logging sees no address by default.
